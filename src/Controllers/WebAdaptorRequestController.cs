@@ -9,7 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Security.Claims;
 using System.Threading.Tasks;
-using static ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.WAConstants;
+using static ESRI.ArcGIS.WebAdaptor.WebAdaptor.Utils.WebAdaptorConstants;
 
 namespace ESRI.ArcGIS.WebAdaptor.Controllers
 {

@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using static ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.WAConstants;
+using static ESRI.ArcGIS.WebAdaptor.WebAdaptor.Utils.WebAdaptorConstants;
 using static ESRI.ArcGIS.WebAdaptor.WebAdaptor.Security.WASecurityConstants;
 
 namespace ESRI.ArcGIS.WebAdaptor.Controllers

@@ -15,7 +15,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Utils
 
         internal const string HTTP = "HTTP";
         internal const string HTTPS = "HTTPS";
-        internal const string HTTP_1_1 = "HTTP/1.1";
+        internal const string HTTP_PROTOCOL1_1 = "HTTP/1.1";
         internal const string http = "http";
         internal const string https = "https";
 
@@ -252,8 +252,8 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Utils
         internal const string wa_description_monitor = "wa_description_monitor";
         internal const string wa_description_data_pipelines_server = "wa_description_data_pipelines_server";
 
-        internal const int DEFAULT_WEBADAPTOR_HTTP_PORT = 80;
-        internal const int DEFAULT_WEBADAPTOR_HTTPS_PORT = 443;
+        internal const int DEFAULTPORT_HTTP = 80;
+        internal const int DEFAULTPORT_HTTPS = 443;
         internal const int DEFAULT_PORTAL_HTTPS_PORT = 7443;
         internal const int DEFAULT_PORTAL_HTTP_PORT = 7080;
         internal const int DEFAULT_TURING_SERVER_HTTPS_PORT = 11443;
@@ -339,6 +339,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Utils
         internal const int EXECUTION_TIME = 100000000;
         internal const int BUFFER_SIZE = 8;
         internal const string URL_SEPARATOR_STRING = "/";
+        internal const string COLON = ":";
         internal static char[] URL_SEPARATOR = { URL_SEPARATOR_STRING[0] };
         internal const string TOKENS = "tokens";
         internal const string GENERATE_TOKEN = "generatetoken";
@@ -348,23 +349,23 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Utils
         internal const long DEFAULT_COOKIE_EXPIRATION = 300;
 
         
-        internal const string LOCATION = "Location"; //redirect location
+        internal const string HTTP_HEADER_ATTRIBUTE_LOCATION = "Location"; //redirect location
 
         //http headers
         internal const string SET_COOKIE = "Set-Cookie";
-        internal const string KEEP_ALIVE = "Keep-Alive";
-        internal const string CONTENT_LENGTH = "Content-Length";
-        internal const string CONTENT_TYPE = "Content-Type";
-        internal const string CONTENT_ENCODING = "Content-Encoding";
-        internal const string CONTENT_TYPE_ZIP = "application/zip";
-        internal const string CONTENT_TYPE_NETCDF = "application/x-netcdf";
+        internal const string HTTP_HEADER_ATTRIBUTE_KEEPALIVE = "Keep-Alive";
+        internal const string HTTP_HEADER_ATTRIBUTE_CONTENT_LENGTH = "Content-Length";
+        internal const string HTTP_HEADER_ATTRIBUTE_CONTENT_TYPE = "Content-Type";
+        internal const string HTTP_HEADER_ATTRIBUTE_CONTENT_ENCODING = "Content-Encoding";
+        internal const string HTTP_HEADER_APPLICATION_ZIP = "application/zip";
+        internal const string HTTP_HEADER_APPLICATION_NETCDF = "application/x-netcdf";
         internal const string CONTENT_TYPE_OCTET_STREAM = "application/octet-stream";
 
-        internal const string CACHE_CONTROL = "Cache-Control";
+        internal const string HTTP_HEADER_ATTRIBUTE_CACHE_CONTROL = "Cache-Control";
         internal const string TRANSFER_ENCODING = "Transfer-Encoding";
-        internal const string WWW_AUTHENTICATE = "WWW-Authenticate";
-        internal const string CONTENT_DISPOSTION = "Content-Disposition";
-        internal const string X_ESRI_STREAM_HEADER = "X-Esri-Stream-Response";
+        internal const string HTTP_HEADER_WWW_AUTHENTICATE = "WWW-Authenticate";
+        internal const string DISPOSITION = "Content-Disposition";
+        internal const string X_ESRI_STREAM_RESPONSE = "X-Esri-Stream-Response";
 
         //cache-control directives
         internal const string CACHE_internal = "internal";
@@ -377,19 +378,19 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Utils
         internal const string CACHE_PROXY_REVALIDATE = "proxy-revalidate";
         internal const string CACHE_MAX_AGE = "max-age";
 
-        internal const string CONNECTION = "Connection";
+        internal const string HTTP_HEADER_ATTRIBUTE_CONNECTION = "Connection";
         internal const string ACCEPT = "Accept";
         internal const string HOST = "Host";
         internal const string USER_AGENT = "User-Agent";
 
-        internal const string REFERER = "Referer";
+        internal const string HTTP_HEADER_ATTRIBUTE_REFERER = "Referer";
         internal const string referer = "referer";
         internal const string EXPECT = "Expect";
-        internal const string IF_MODIFIED_SINCE = "If-Modified-Since";
-        internal const string DATE = "Date";
-        internal const string RANGE = "Range";
-        internal const string CHUNKED = "chunked";
-        internal const string BYTES = "bytes";
+        internal const string HTTP_HEADER_ATTRIBUTE_IF_MODIFIED_SINCE = "If-Modified-Since";
+        internal const string HTTP_HEADER_ATTRIBUTE_DATE = "Date";
+        internal const string HTTP_HEADER_ATTRIBUTE_RANGE = "Range";
+        internal const string COMMON_CHUNKED = "chunked";
+        internal const string HTTP_HEADER_BYTES = "bytes";
        
         internal const string X_FORWARD_URL_BASE = "X-Forwarded-Url-Base";
         internal const string X_FORWARDED_REQUEST_CONTEXT= "X-Forwarded-Request-Context";
@@ -402,7 +403,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Utils
         
         internal const string X_FORWARDED_FOR = "X-Forwarded-For";
 
-        internal const string IF_NONE_MATCH = "If-None-Match";
+        internal const string HTTP_HEADER_ATTRIBUTE_IF_NONE_MATCH = "If-None-Match";
         internal const string Location = "Location";//Moved Permanently
 
         internal const string FRAMEWORK_FAILURE = "Failed to Initialize the Web Adaptor Framework.";

@@ -2,7 +2,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
 {
     using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Data;
     using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Resources;
-    using ESRI.ArcGIS.WebAdaptor.WebSockets.Framework;
+    using ESRI.ArcGIS.WebAdaptor.WebAdaptor.WebSockets.Framework;
     using Microsoft.Extensions.Localization;
     using Microsoft.Extensions.Logging;
     using System;
@@ -114,9 +114,9 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             bool server = true;
             bool portal = true;
             // config is dereferenced here even though it may be null above.
-            if(config.ServerConfigurations.ComponentID != WASupportedComponent.NotRegistered)
+            if(config.ServerConfigurations.ComponentID != WASupportedComponent.None)
                 server = s_serverPollingBackgroundTimer.Change(1000*10, serverRefreshInterval);
-            if(config.PortalConfigurations.ComponentID != WASupportedComponent.NotRegistered)
+            if(config.PortalConfigurations.ComponentID != WASupportedComponent.None)
                 portal = s_portalPollingBackgroundTimer.Change(1000*10, portalRefreshInterval);
             // Timer.Change returns false only when the timer cannot be changed, so this logs but
             // does not stop startup.

@@ -1,4 +1,5 @@
 using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Data;
+using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Resources;
 using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Utils;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Localization;
@@ -235,7 +236,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             waConfig.ServerConfigurations.Component = waRequest._componentStr;
             // The node list is rebuilt only after URL and component are set, because it is derived
             // from waConfig. The config is then saved once.
-            waConfig.ServerConfigurations.Nodes = _configurationService.GetServerMachines(waConfig, enableFailOver: true, out string primaryServerMachineName, out bool BalancerDetectionEnabled); //list of machines
+            waConfig.ServerConfigurations.Nodes = _configurationService.GetServerMachines(waConfig, register: true, out string primaryServerMachineName, out bool BalancerDetectionEnabled); //list of machines
             //Store the config file for access later
             _configurationService.SaveConfig(waConfig, true);
             return registrationJsonResult;
@@ -415,7 +416,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
 
             waConfig.PortalConfigurations.Url = waRequest._componentUrl;
             waConfig.PortalConfigurations.Component = waRequest._componentStr;
-            waConfig.PortalConfigurations.Nodes = _configurationService.GetPortalMachines(waConfig, enableFailOver: true, out var BalancerDetectionEnabled); //list of machines
+            waConfig.PortalConfigurations.Nodes = _configurationService.GetPortalMachines(waConfig, register: true, out var BalancerDetectionEnabled); //list of machines
             //Store the config file for access later
             _configurationService.SaveConfig(waConfig, true);
             return registrationJsonResult;

@@ -1,4 +1,5 @@
 using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework;
+using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Resources;
 using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Utils;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
@@ -23,7 +24,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
     /// <SUMMARY>
     /// Represents a class that handles proxying the request from the Web Adaptor clients to the proper ArcGIS Server.
     /// </SUMMARY>
-    public class WebAdaptorRequestManager : IWebAdaptorRequestManager
+    public class WebAdaptorRequestManager : IWebAdaptorRequestManager, IWebAdaptorPortalRequestManager
     {
 
         /// <summary>
@@ -68,6 +69,17 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
         private readonly Data.WebAdaptorConfig _config;
 
         /// <summary>
+        /// The registration that requests go to: the portal's for the portal request manager,
+        /// else the server-type component's.
+        /// </summary>
+        private readonly Data.WebAdaptorServerConfig _serverConfig;
+
+        /// <summary>
+        /// Whether this manager serves the portal.
+        /// </summary>
+        private readonly bool _isPortal;
+
+        /// <summary>
         /// The component the Web Adaptor is configured for.
         /// </summary>
         readonly Data.WASupportedComponent _component;
@@ -84,7 +96,8 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
         /// <param name="configurationService">The Web Adaptor Configuration Service</param>
         /// <param name="auth">The Authentication service</param>
         /// <param name="clientFactory">The factory creating the client used to reach the server</param>
-        public WebAdaptorRequestManager(IStringLocalizerFactory factory, IWebAdaptorConfigurationService configurationService, IWebAdaptorRoleManager auth, IHttpClientFactory clientFactory)
+        /// <param name="isPortal">Whether the requests go to the portal</param>
+        public WebAdaptorRequestManager(IStringLocalizerFactory factory, IWebAdaptorConfigurationService configurationService, IWebAdaptorRoleManager auth, IHttpClientFactory clientFactory, bool isPortal = false)
         {
             if (s_isStartup)
             {
@@ -101,8 +114,10 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             _configurationService = configurationService;
             _roles = auth;
             _config = _configurationService.GetCurrentConfig();
+            _isPortal = isPortal;
+            _serverConfig = isPortal ? _config.PortalConfigurations : _config.ServerConfigurations;
 
-            _component = _config.ServerConfigurations.ComponentID;
+            _component = _serverConfig.ComponentID;
 
         }
 
@@ -170,7 +185,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                             LOGGER.LogError(ex.StackTrace);
                         }
                     }
-                } while (!success && executionCount < _config.ServerConfigurations.Nodes.Count);
+                } while (!success && executionCount < _serverConfig.Nodes.Count);
 
                 if (!success)
                 {
@@ -193,7 +208,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             HttpResponseMessage httpResponse = null;
 
             //  Set up the headers to be passed onto the ArcGIS Server.
-            string m_remoteUser = _roles.GetRemoteUserString(context, userPrinicipalName);
+            string m_remoteUser = _isPortal ? _roles.GetRemoteUserStringForPortal(context, userPrinicipalName) : _roles.GetRemoteUserString(context, userPrinicipalName);
             HttpRequest inhttpRequest = context.Request;
             // Workflow manager requests coming in over https are sent to its https port.
             if (requestUriFromWebadaptor != null && requestUriFromWebadaptor.ToString().Contains("/workflow/") && inhttpRequest.IsHttps)
@@ -248,7 +263,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             {
                 Content = dataToYourEndpointAsHttpContent
             };
-            if (string.Equals(inhttpRequest.Method, "PATCH") && _config.ServerConfigurations.ComponentID == Data.WASupportedComponent.NotebookServer)
+            if (string.Equals(inhttpRequest.Method, "PATCH") && _serverConfig.ComponentID == Data.WASupportedComponent.NotebookServer)
             {
                 // when notebook server webadaptor is behind f5, F5 is removing PATCH method from request
                 // this is done to facilitate uploading the large file like 3GB+ as websocket is not supported in ANB currently. 
@@ -417,7 +432,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                         catch { }
 
                         break;
-                    case WebAdaptorConstants.HTTP_HEADER_ATTRIBUTE_TRANSFER_ENCODING:
+                    case WebAdaptorConstants.TRANSFER_ENCODING:
                         transferEncoding = value;
                         break;
                     case WebAdaptorConstants.HTTP_HEADER_ATTRIBUTE_DATE:
@@ -538,16 +553,16 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
 
             if (!string.IsNullOrEmpty(m_remoteUser) && ForwardUserIdentity())
             {
-                httpRequest.Headers.TryAddWithoutValidation("REMOTE-USER", _config.ServerConfigurations.Encrypt(m_remoteUser));
+                httpRequest.Headers.TryAddWithoutValidation("REMOTE-USER", _serverConfig.Encrypt(m_remoteUser));
             }
             // If the attribute is set, add a new header
-            if (!string.IsNullOrEmpty(_config.ServerConfigurations.WaId))
+            if (!string.IsNullOrEmpty(_serverConfig.WaId))
             {
-                httpRequest.Headers.TryAddWithoutValidation("webAdaptorID", _config.ServerConfigurations.WaId);
+                httpRequest.Headers.TryAddWithoutValidation("webAdaptorID", _serverConfig.WaId);
             }
             string remoteAddress = httpContext.Connection.RemoteIpAddress.ToString();
             if (!string.IsNullOrEmpty(remoteAddress))
-                remoteAddress = httpContext.GetServerVariable("REMOTE_ADDR");
+                remoteAddress = httpContext.GetServerVariable("REMOTE_ADDR") ?? remoteAddress;
             httpRequest.Headers.TryAddWithoutValidation("X-Forwarded-For", !string.IsNullOrEmpty(remoteAddress) ? remoteAddress : string.Empty);
         }
 
@@ -577,8 +592,8 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                 if (respLocation != null)
                 {
                     if (!respLocation.IsAbsoluteUri ||
-                            (respLocation.Port != _config.ServerConfigurations.HttpPort &&
-                             respLocation.Port != _config.ServerConfigurations.HttpsPort))
+                            (respLocation.Port != _serverConfig.HttpPort &&
+                             respLocation.Port != _serverConfig.HttpsPort))
                     {
                         try
                         {
@@ -813,8 +828,9 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             {
                 bool isHttps = context.Request.IsHttps;
 
-                string serverProtocol = _config.ServerConfigurations.Protocol;
-                int? portToQuery = isHttps ? _config.ServerConfigurations.HttpsPort : _config.ServerConfigurations.HttpPort;
+                // The portal is reached in the request's own protocol.
+                string serverProtocol = _isPortal ? (isHttps ? WebAdaptorConstants.HTTPS : WebAdaptorConstants.HTTP) : _serverConfig.Protocol;
+                int? portToQuery = isHttps ? _serverConfig.HttpsPort : _serverConfig.HttpPort;
                 string targetHTTPorHTTPs = isHttps ? WebAdaptorConstants.HTTPS : WebAdaptorConstants.HTTP;
 
                 if (isHttps && serverProtocol.Equals(WebAdaptorConstants.HTTP, StringComparison.OrdinalIgnoreCase))
@@ -839,7 +855,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
 
                 string serverurl;
                 string[] nodeUrl = context.Request.Path.ToUriComponent().TrimStart(WebAdaptorConstants.URL_SEPARATOR).Split(WebAdaptorConstants.URL_SEPARATOR);
-                string redirectUrl = _config.ServerConfigurations.Url.TrimEnd(WebAdaptorConstants.URL_SEPARATOR_STRING[0]) + "/arcgis" + context.Request.Path.ToString();
+                string redirectUrl = _serverConfig.Url.TrimEnd(WebAdaptorConstants.URL_SEPARATOR_STRING[0]) + "/arcgis" + context.Request.Path.ToString();
                 if (nodeUrl.Length != 0 && nodeUrl[0] == "notebooks")
                 {
                     serverurl = _configurationService.GetHostNameForContainer(redirectUrl);
@@ -855,7 +871,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                 }
                 else
                 {
-                    serverurl = _configurationService.GetNextServerNode();
+                    serverurl = _isPortal ? _configurationService.GetNextPortalNode() : _configurationService.GetNextServerNode();
                 }
                 if (!string.IsNullOrEmpty(serverurl))
                 {
