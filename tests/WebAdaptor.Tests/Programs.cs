@@ -1,0 +1,148 @@
+using System.Diagnostics;
+using System.Net;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace WebAdaptor.Tests
+{
+    /// <summary>
+    /// Starts the programs as a user does, each its own process: the back end's stand-in and the
+    /// adaptor, from the solution's build output.
+    /// </summary>
+    internal sealed class RunningProgram : IDisposable
+    {
+        internal const string AdaptorHttp = "http://localhost:5080/arcgis";
+        internal const string AdaptorHttps = "https://localhost:5443/arcgis";
+
+        private readonly Process _process;
+        private readonly StringBuilder _output = new();
+        private readonly TaskCompletionSource _started = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        internal static readonly string Root = FindRoot();
+
+        internal static string Certificates => Path.Combine(Root, "stubs", "certs");
+
+        private RunningProgram(string dll, IEnumerable<string> arguments)
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            start.ArgumentList.Add(dll);
+            foreach (var argument in arguments)
+            {
+                start.ArgumentList.Add(argument);
+            }
+            _process = new Process { StartInfo = start };
+            _process.OutputDataReceived += (_, line) => Record(line.Data);
+            _process.ErrorDataReceived += (_, line) => Record(line.Data);
+            _process.Start();
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+            if (!_started.Task.Wait(TimeSpan.FromSeconds(60)))
+            {
+                Dispose();
+                throw new Exception("did not start: " + Output);
+            }
+        }
+
+        /// <summary>
+        /// A stand-in role with its own state file unless the settings name one.
+        /// </summary>
+        internal static RunningProgram StandIn(params string[] settings)
+        {
+            var all = settings.Any(s => s.StartsWith("--StateFile=")) ? settings : settings.Append("--StateFile=" + TempFile("state.json"));
+            return new RunningProgram(Build("stubs/BackendStandIn", "BackendStandIn.dll"), all);
+        }
+
+        /// <summary>
+        /// The adaptor on http://localhost:5080 and https://localhost:5443, with the given
+        /// WebAdaptor.config.
+        /// </summary>
+        internal static RunningProgram Adaptor(string configFile, params string[] settings)
+        {
+            return new RunningProgram(Build("src", "ESRI.ArcGIS.WebAdaptor.dll"), new[]
+            {
+                "--urls=http://localhost:5080;https://localhost:5443",
+                "--Kestrel:Certificates:Default:Path=" + Path.Combine(Certificates, "localhost.pfx"),
+                "--ConfigFilePath=" + configFile,
+                "--LogLevel=Debug"
+            }.Concat(settings));
+        }
+
+        internal string Output
+        {
+            get { lock (_output) return _output.ToString(); }
+        }
+
+        internal static string TempFile(string name)
+        {
+            return Path.Combine(Directory.CreateTempSubdirectory("webadaptor").FullName, name);
+        }
+
+        /// <summary>
+        /// A client that shows redirects and carries the given client certificate.
+        /// </summary>
+        internal static HttpClient Client(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate = null)
+        {
+            var handler = new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false };
+            if (certificate != null)
+            {
+                handler.ClientCertificates.Add(certificate);
+            }
+            return new HttpClient(handler);
+        }
+
+        internal static async Task<JObject> Register(HttpClient client, string adaptorUrl, string component, string url, string password = "admin1234")
+        {
+            var response = await client.PostAsync(adaptorUrl + "/webadaptor", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["component"] = component, ["url"] = url, ["username"] = "admin", ["password"] = password, ["reindex"] = "false"
+            }));
+            string body = await response.Content.ReadAsStringAsync();
+            Assert.True(response.StatusCode == HttpStatusCode.OK, body);
+            return JObject.Parse(body);
+        }
+
+        public void Dispose()
+        {
+            if (!_process.HasExited)
+            {
+                _process.Kill(true);
+                _process.WaitForExit();
+            }
+            _process.Dispose();
+        }
+
+        private void Record(string line)
+        {
+            if (line == null)
+            {
+                return;
+            }
+            lock (_output)
+            {
+                _output.AppendLine(line);
+            }
+            if (line.Contains("Application started"))
+            {
+                _started.TrySetResult();
+            }
+        }
+
+        private static string Build(string project, string dll)
+        {
+            // The same configuration (Debug, Release) as the tests were built in.
+            string configuration = new DirectoryInfo(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)).Parent.Name;
+            return Path.Combine(Root, project, "bin", configuration, "net10.0", dll);
+        }
+
+        private static string FindRoot()
+        {
+            var directory = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(directory.FullName, "BackEnd.slnx")))
+            {
+                directory = directory.Parent;
+            }
+            return directory.FullName;
+        }
+    }
+}
