@@ -63,8 +63,7 @@ namespace WebAdaptor.Tests
             {
                 "--urls=http://localhost:5080;https://localhost:5443",
                 "--Kestrel:Certificates:Default:Path=" + Path.Combine(Certificates, "localhost.pfx"),
-                "--ConfigFilePath=" + configFile,
-                "--LogLevel=Debug"
+                "--ConfigFilePath=" + configFile
             }.Concat(settings));
         }
 
@@ -100,6 +99,16 @@ namespace WebAdaptor.Tests
             string body = await response.Content.ReadAsStringAsync();
             Assert.True(response.StatusCode == HttpStatusCode.OK, body);
             return JObject.Parse(body);
+        }
+
+        /// <summary>
+        /// An admin token of the stand-in's own, from its generateToken URL.
+        /// </summary>
+        internal static async Task<string> AdminToken(string tokenUrl)
+        {
+            using var client = Client();
+            var credentials = new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = "admin", ["password"] = "admin1234", ["f"] = "json" });
+            return (string)JObject.Parse(await (await client.PostAsync(tokenUrl, credentials)).Content.ReadAsStringAsync())["token"];
         }
 
         public void Dispose()

@@ -821,7 +821,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                         throw new Exception((string)_localizer[WebAdaptorResource.wa_portalRegisterWebAdaptorFailure]);
                     else if (component == WASupportedComponent.ArcGISMonitor)
                         throw new Exception((string)_localizer[WebAdaptorResource.wa_registerWebAdaptorToMonitorFailure]);
-                    throw new Exception((string)_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure]);
+                    throw new Exception(string.Format((string)_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure], WebAdaptorUtil.GetComponentName(component)));
                 }
             }
 
@@ -833,7 +833,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                     throw new Exception((string)_localizer[WebAdaptorResource.wa_portalRegisterWebAdaptorFailure]);
                 else if (component == WASupportedComponent.ArcGISMonitor)
                     throw new Exception((string)_localizer[WebAdaptorResource.wa_registerWebAdaptorToMonitorFailure]);
-                throw new Exception((string)_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure]);
+                throw new Exception(string.Format((string)_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure], WebAdaptorUtil.GetComponentName(component)));
             }
             LOGGER.LogDebug((string)_logsLocalizer[WebAdaptorLogsResource.wa_logging_regwa_resp] + webAdaptorObj.ToString(Formatting.Indented));
             if (!webAdaptorObj.TryGetString("id", out var waId))
@@ -842,7 +842,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                     throw new Exception((string)_localizer[WebAdaptorResource.wa_portalRegisterWebAdaptorFailure]);
                 else if (component == WASupportedComponent.ArcGISMonitor)
                     throw new Exception((string)_localizer[WebAdaptorResource.wa_registerWebAdaptorToMonitorFailure]);
-                throw new Exception((string)_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure]);
+                throw new Exception(string.Format((string)_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure], WebAdaptorUtil.GetComponentName(component)));
             }
             return waId;
         }
