@@ -85,9 +85,9 @@ namespace WebAdaptor.Tests
             Assert.False(File.Exists(configFile));
         }
 
-        internal static async Task AssertErrorPage(HttpClient client, string component, string url, string password, string message)
+        internal static async Task AssertErrorPage(HttpClient client, string component, string url, string password, string message, string adaptorUrl = AdaptorHttp)
         {
-            var response = await client.PostAsync(AdaptorHttp + "/webadaptor", new FormUrlEncodedContent(new Dictionary<string, string>
+            var response = await client.PostAsync(adaptorUrl + "/webadaptor", new FormUrlEncodedContent(new Dictionary<string, string>
             {
                 ["component"] = component, ["url"] = url, ["username"] = "admin", ["password"] = password
             }));
