@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -80,7 +82,7 @@ namespace WebAdaptor.Tests
         /// <summary>
         /// A client that shows redirects and carries the given client certificate.
         /// </summary>
-        internal static HttpClient Client(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate = null)
+        internal static HttpClient Client(X509Certificate2 certificate = null)
         {
             var handler = new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false };
             if (certificate != null)
@@ -88,6 +90,23 @@ namespace WebAdaptor.Tests
                 handler.ClientCertificates.Add(certificate);
             }
             return new HttpClient(handler);
+        }
+
+        /// <summary>
+        /// A client certificate that carries the user principal name, signed by the stand-in's
+        /// authority, which this machine trusts.
+        /// </summary>
+        internal static X509Certificate2 ClientCertificate(string userPrincipalName)
+        {
+            using var authority = X509Certificate2.CreateFromPemFile(Path.Combine(Certificates, "ca.crt"), Path.Combine(Certificates, "ca.key"));
+            using var key = RSA.Create(2048);
+            var request = new CertificateRequest("CN=" + userPrincipalName.Split('@')[0], key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var names = new SubjectAlternativeNameBuilder();
+            names.AddUserPrincipalName(userPrincipalName);
+            request.CertificateExtensions.Add(names.Build());
+            request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.2") }, false));
+            using var certificate = request.Create(authority, DateTimeOffset.Now.AddMinutes(-5), DateTimeOffset.Now.AddDays(1), RandomNumberGenerator.GetBytes(8));
+            return certificate.CopyWithPrivateKey(key);
         }
 
         internal static async Task<JObject> Register(HttpClient client, string adaptorUrl, string component, string url, string password = "admin1234")
