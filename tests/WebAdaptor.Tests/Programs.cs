@@ -19,6 +19,7 @@ namespace WebAdaptor.Tests
 
         private readonly Process _process;
         private readonly StringBuilder _output = new();
+        private bool _stopped;
         private readonly TaskCompletionSource _started = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
         internal static readonly string Root = FindRoot();
@@ -130,13 +131,18 @@ namespace WebAdaptor.Tests
             return (string)JObject.Parse(await (await client.PostAsync(tokenUrl, credentials)).Content.ReadAsStringAsync())["token"];
         }
 
+        /// <summary>
+        /// Stops the program, as a machine that goes down; a second call does nothing.
+        /// </summary>
         public void Dispose()
         {
-            if (!_process.HasExited)
+            if (_stopped)
             {
-                _process.Kill(true);
-                _process.WaitForExit();
+                return;
             }
+            _stopped = true;
+            _process.Kill(true);
+            _process.WaitForExit();
             _process.Dispose();
         }
 
