@@ -106,7 +106,7 @@ namespace WebAdaptor.Tests
             names.AddUserPrincipalName(userPrincipalName);
             request.CertificateExtensions.Add(names.Build());
             request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.2") }, false));
-            using var certificate = request.Create(authority, DateTimeOffset.Now.AddMinutes(-5), DateTimeOffset.Now.AddDays(1), RandomNumberGenerator.GetBytes(8));
+            using var certificate = request.Create(authority, authority.NotBefore, DateTimeOffset.Now.AddDays(1), RandomNumberGenerator.GetBytes(8));
             return certificate.CopyWithPrivateKey(key);
         }
 
