@@ -36,14 +36,14 @@ namespace WebAdaptor.Tests
         [Fact]
         public async Task ResetsTheRegistrationThatTheBackEndNoLongerKnows()
         {
-            using var standIn = StandIn();
+            using var standIn = StandIn("--WebSocketMaxMessageSize=128");
             var configurationService = InProcess.Registered("server", "http://127.0.0.1:6080");
             var config = configurationService.GetCurrentConfig();
             string id = config.ServerConfigurations.WaId;
 
             configurationService.PerformWebAdaptorsApiRequest(config, false, out bool reset);
             Assert.False(reset);
-            Assert.Equal(64, configurationService.GetWebSocketSize());
+            Assert.Equal(128, configurationService.GetWebSocketSize());
 
             await Unregister("https://127.0.0.1:6443/arcgis/admin/generateToken", "https://127.0.0.1:6443/arcgis/admin", id);
             configurationService.PerformWebAdaptorsApiRequest(config, false, out reset);

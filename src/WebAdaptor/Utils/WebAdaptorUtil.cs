@@ -1,6 +1,7 @@
 using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Data;
 using Microsoft.AspNetCore.Http;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -75,55 +76,35 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Utils
             return IPAddress.Loopback.ToString();
         }
 
+        /// <summary>
+        /// Each component's name, default HTTP port and default HTTPS port.
+        /// </summary>
+        private static readonly Dictionary<WASupportedComponent, (string Name, int HttpPort, int HttpsPort)> s_components = new()
+        {
+            [WASupportedComponent.Server] = (WebAdaptorConstants.SERVER, WebAdaptorConstants.DEFAULT_SERVER_HTTP_PORT, WebAdaptorConstants.DEFAULT_SERVER_HTTPS_PORT),
+            [WASupportedComponent.Portal] = (WebAdaptorConstants.PORTAL, WebAdaptorConstants.DEFAULT_PORTAL_HTTP_PORT, WebAdaptorConstants.DEFAULT_PORTAL_HTTPS_PORT),
+            [WASupportedComponent.NotebookServer] = (WebAdaptorConstants.NOTEBOOK_SERVER, WebAdaptorConstants.DEFAULT_TURING_SERVER_HTTP_PORT, WebAdaptorConstants.DEFAULT_TURING_SERVER_HTTPS_PORT),
+            [WASupportedComponent.MissionServer] = (WebAdaptorConstants.MISSION_SERVER, WebAdaptorConstants.DEFAULT_MISSION_SERVER_HTTP_PORT, WebAdaptorConstants.DEFAULT_MISSION_SERVER_HTTPS_PORT),
+            [WASupportedComponent.GeoeventServer] = (WebAdaptorConstants.GEOEVENT_SERVER, WebAdaptorConstants.DEFAULT_GEOEVENT_SERVER_HTTP_PORT, WebAdaptorConstants.DEFAULT_GEOEVENT_SERVER_HTTPS_PORT),
+            [WASupportedComponent.VideoServer] = (WebAdaptorConstants.VIDEO_SERVER, WebAdaptorConstants.DEFAULT_VIDEO_SERVER_HTTP_PORT, WebAdaptorConstants.DEFAULT_VIDEO_SERVER_HTTPS_PORT),
+            [WASupportedComponent.ArcGISMonitor] = (WebAdaptorConstants.ARCGIS_MONITOR, WebAdaptorConstants.DEFAULT_MONITOR_HTTP_PORT, WebAdaptorConstants.DEFAULT_MONITOR_HTTPS_PORT),
+            [WASupportedComponent.WorkflowmanagerServer] = (WebAdaptorConstants.WORKFLOWMANAGER_SERVER, WebAdaptorConstants.DEFAULT_WORKFLOWMANAGER_SERVER_HTTP_PORT, WebAdaptorConstants.DEFAULT_WORKFLOWMANAGER_SERVER_HTTPS_PORT),
+            [WASupportedComponent.DataPipelinesServer] = (WebAdaptorConstants.DATA_PIPELINE_SERVER, WebAdaptorConstants.DEFAULT_DATA_PIPELINES_HTTP_PORT, WebAdaptorConstants.DEFAULT_DATA_PIPELINES_HTTPS_PORT)
+        };
+
         internal static string GetComponentName(WASupportedComponent component)
         {
-            return component switch
-            {
-                WASupportedComponent.Server => WebAdaptorConstants.SERVER,
-                WASupportedComponent.Portal => WebAdaptorConstants.PORTAL,
-                WASupportedComponent.NotebookServer => WebAdaptorConstants.NOTEBOOK_SERVER,
-                WASupportedComponent.MissionServer => WebAdaptorConstants.MISSION_SERVER,
-                WASupportedComponent.GeoeventServer => WebAdaptorConstants.GEOEVENT_SERVER,
-                WASupportedComponent.VideoServer => WebAdaptorConstants.VIDEO_SERVER,
-                WASupportedComponent.ArcGISMonitor => WebAdaptorConstants.ARCGIS_MONITOR,
-                WASupportedComponent.WorkflowmanagerServer => WebAdaptorConstants.WORKFLOWMANAGER_SERVER,
-                WASupportedComponent.DataPipelinesServer => WebAdaptorConstants.DATA_PIPELINE_SERVER,
-                _ => string.Empty
-            };
+            return s_components.TryGetValue(component, out var known) ? known.Name : string.Empty;
         }
 
         internal static int GetComponentHttpPort(WASupportedComponent component)
         {
-            return component switch
-            {
-                WASupportedComponent.Server => WebAdaptorConstants.DEFAULT_SERVER_HTTP_PORT,
-                WASupportedComponent.Portal => WebAdaptorConstants.DEFAULT_PORTAL_HTTP_PORT,
-                WASupportedComponent.NotebookServer => WebAdaptorConstants.DEFAULT_TURING_SERVER_HTTP_PORT,
-                WASupportedComponent.MissionServer => WebAdaptorConstants.DEFAULT_MISSION_SERVER_HTTP_PORT,
-                WASupportedComponent.GeoeventServer => WebAdaptorConstants.DEFAULT_GEOEVENT_SERVER_HTTP_PORT,
-                WASupportedComponent.VideoServer => WebAdaptorConstants.DEFAULT_VIDEO_SERVER_HTTP_PORT,
-                WASupportedComponent.ArcGISMonitor => WebAdaptorConstants.DEFAULT_MONITOR_HTTP_PORT,
-                WASupportedComponent.WorkflowmanagerServer => WebAdaptorConstants.DEFAULT_WORKFLOWMANAGER_SERVER_HTTP_PORT,
-                WASupportedComponent.DataPipelinesServer => WebAdaptorConstants.DEFAULT_DATA_PIPELINES_HTTP_PORT,
-                _ => -1
-            };
+            return s_components.TryGetValue(component, out var known) ? known.HttpPort : -1;
         }
 
         internal static int GetComponentHttpsPort(WASupportedComponent component)
         {
-            return component switch
-            {
-                WASupportedComponent.Server => WebAdaptorConstants.DEFAULT_SERVER_HTTPS_PORT,
-                WASupportedComponent.Portal => WebAdaptorConstants.DEFAULT_PORTAL_HTTPS_PORT,
-                WASupportedComponent.NotebookServer => WebAdaptorConstants.DEFAULT_TURING_SERVER_HTTPS_PORT,
-                WASupportedComponent.MissionServer => WebAdaptorConstants.DEFAULT_MISSION_SERVER_HTTPS_PORT,
-                WASupportedComponent.GeoeventServer => WebAdaptorConstants.DEFAULT_GEOEVENT_SERVER_HTTPS_PORT,
-                WASupportedComponent.VideoServer => WebAdaptorConstants.DEFAULT_VIDEO_SERVER_HTTPS_PORT,
-                WASupportedComponent.ArcGISMonitor => WebAdaptorConstants.DEFAULT_MONITOR_HTTPS_PORT,
-                WASupportedComponent.WorkflowmanagerServer => WebAdaptorConstants.DEFAULT_WORKFLOWMANAGER_SERVER_HTTPS_PORT,
-                WASupportedComponent.DataPipelinesServer => WebAdaptorConstants.DEFAULT_DATA_PIPELINES_HTTPS_PORT,
-                _ => -1
-            };
+            return s_components.TryGetValue(component, out var known) ? known.HttpsPort : -1;
         }
 
         /// <summary>

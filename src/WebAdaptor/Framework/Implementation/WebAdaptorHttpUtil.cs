@@ -1,5 +1,4 @@
 using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Data;
-using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Security;
 using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Utils;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
