@@ -8,6 +8,7 @@ using ESRI.ArcGIS.WebAdaptor.WebAdaptor.WebSockets.Framework.Implementation;
 using Microsoft.AspNetCore.Authentication.Certificate;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Server.Kestrel.Https;
+using Microsoft.Extensions.Localization;
 using Serilog;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
@@ -26,7 +27,7 @@ builder.Services.AddSingleton<IWebAdaptorCache, WebAdaptorCache>();
 builder.Services.AddHttpClient("webadaptor").ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false, AutomaticDecompression = DecompressionMethods.None });
 builder.Services.AddScoped<RequestFilter>();
 builder.Services.AddSingleton<IWebAdaptorHttpUtil, WebAdaptorHttpUtil>();
-builder.Services.AddSingleton<IWebAdaptorConfigurationService>(services => new WebAdaptorConfigurationService(services.GetRequiredService<IWebAdaptorHttpUtil>(), services.GetRequiredService<Microsoft.Extensions.Localization.IStringLocalizerFactory>())
+builder.Services.AddSingleton<IWebAdaptorConfigurationService>(services => new WebAdaptorConfigurationService(services.GetRequiredService<IWebAdaptorHttpUtil>(), services.GetRequiredService<IStringLocalizerFactory>())
 {
     ConfigFilePath = builder.Configuration["ConfigFilePath"] ?? WebAdaptorConstants.WEBADAPTOR_CONFIG
 });

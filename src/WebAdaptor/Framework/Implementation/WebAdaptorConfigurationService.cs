@@ -70,15 +70,14 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
 
         public async Task<bool> ConfigureLoadBalancer(IEnumerable<string> serverNodes, IEnumerable<string> portalNodes, bool resetBeforeConfiguration = false)
         {
-            if (resetBeforeConfiguration)
-            {
-                ResetServerLoadBalancer();
-                ResetPortalLoadBalancer();
-            }
             var config = GetCurrentConfig();
             bool changed = false;
             if (serverNodes != null)
             {
+                if (resetBeforeConfiguration)
+                {
+                    ResetServerLoadBalancer();
+                }
                 var nodes = serverNodes.ToList();
                 var health = await Task.WhenAll(nodes.Select(node => _httpUtil.IsServerMachineHealthy(config, node)));
                 for (int i = 0; i < nodes.Count; i++)
@@ -97,6 +96,10 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             }
             if (portalNodes != null)
             {
+                if (resetBeforeConfiguration)
+                {
+                    ResetPortalLoadBalancer();
+                }
                 var nodes = portalNodes.ToList();
                 var health = await Task.WhenAll(nodes.Select(node => _httpUtil.IsPortalMachineHealthy(config, node)));
                 for (int i = 0; i < nodes.Count; i++)
