@@ -2,6 +2,7 @@ using System.Net;
 using System.Security.Cryptography;
 using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Data;
 using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation;
+using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Utils;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static WebAdaptor.Tests.RunningProgram;
@@ -43,8 +44,8 @@ namespace WebAdaptor.Tests
             using var adaptor = Adaptor(TempFile("WebAdaptor.config"));
             using var client = Client();
 
-            await AssertErrorPage(client, "server", "http://127.0.0.1:6080", "wrong", "Unable to register the web adaptor with ArcGIS Server.");
-            await AssertErrorPage(client, "server", "http://127.0.0.1:6080", "admin1234", "The version of ArcGIS Server does not match the version of the web adaptor.");
+            await AssertErrorPage(client, "server", "http://127.0.0.1:6080", "wrong", "Unable to register the web adaptor with " + WebAdaptorConstants.SERVER + ".");
+            await AssertErrorPage(client, "server", "http://127.0.0.1:6080", "admin1234", "The version of " + WebAdaptorConstants.SERVER + " does not match the version of the web adaptor.");
         }
 
         [Fact]
@@ -81,7 +82,7 @@ namespace WebAdaptor.Tests
             var request = new WARequest { _component = WASupportedComponent.Server, _componentStr = "server", _componentUrl = "http://127.0.0.1:6080", _username = "admin", _password = "p", _privateKey = rsa.ExportParameters(true) };
 
             var error = Assert.Throws<Exception>(() => manager.Register(request, InProcess.Request(AdaptorHttp)));
-            Assert.Equal("Unable to register the web adaptor with ArcGIS Server.", error.Message);
+            Assert.Equal("Unable to register the web adaptor with " + WebAdaptorConstants.SERVER + ".", error.Message);
             Assert.False(File.Exists(configFile));
         }
 

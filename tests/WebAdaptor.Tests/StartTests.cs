@@ -1,4 +1,6 @@
 using System.Net;
+using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation;
+using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Utils;
 using Xunit;
 using static WebAdaptor.Tests.RunningProgram;
 
@@ -21,7 +23,7 @@ namespace WebAdaptor.Tests
             string page = await response.Content.ReadAsStringAsync();
             Assert.Contains("<title>Application error</title>", page);
             Assert.Contains("The web adaptor is not configured yet.", page);
-            Assert.Contains("href=\"https://docs.example/en/web-adaptor/11.5/install/iis/welcome-arcgis-web-adaptor-install-guide.htm\"", page);
+            Assert.Contains("href=\"" + WebAdaptorConstants.HELP_PREFIX + WebAdaptorVersionManager.GetMajorAndMinorVersion() + WebAdaptorConstants.HELP_SUFFIX + "\"", page);
 
             await ServerRegistrationTests.AssertErrorPage(client, "server", "", "admin1234", "Enter the component's URL");
             await ServerRegistrationTests.AssertErrorPage(client, "gisserver", "http://127.0.0.1:6080", "admin1234", "Choose the component to register with");
