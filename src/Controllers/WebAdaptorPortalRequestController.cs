@@ -34,7 +34,7 @@ namespace ESRI.ArcGIS.WebAdaptor.Controllers
                 if (userPrincipalName == null)
                 {
                     var upnClaim = currentUser.FindFirst(ClaimTypes.Upn);
-                    userPrincipalName = upnClaim.Value;
+                    userPrincipalName = upnClaim?.Value;
                     // Stores the value with a sliding expiration of 6000 and an absolute
                     // expiration of -1 instead of the interface default of 6000.
                     _cache.AddObjectToCache(currentUser.Identity.Name, userPrincipalName, 6000L, -1L);

@@ -64,7 +64,7 @@ namespace ESRI.ArcGIS.WebAdaptor.Controllers
                     if (userPrincipalName == null)
                     {
                         var upnClaim = currentUser.FindFirst(ClaimTypes.Upn);
-                        userPrincipalName = upnClaim.Value;
+                        userPrincipalName = upnClaim?.Value;
                         _cache.AddObjectToCache(currentUser.Identity.Name, userPrincipalName, 6000L, -1L);
                     }
                 }

@@ -23,6 +23,12 @@ namespace WebAdaptor.Tests
             Assert.Equal(2, (await ForwardingTests.Machines(client, "/rest/info", "/rest/info")).Distinct().Count());
 
             second.Dispose();
+            // Before the tick, a request that the stopped machine fails goes on to the next, body and all.
+            foreach (string body in new[] { "where=1", "where=2" })
+            {
+                var echo = JObject.Parse(await (await client.PostAsync(AdaptorHttp + "/rest/info", new StringContent(body))).Content.ReadAsStringAsync());
+                Assert.Equal(("127.0.0.1", body), ((string)echo["machine"], (string)echo["body"]));
+            }
             await WaitForTick(adaptor);
             Assert.Equal(new[] { "127.0.0.1", "127.0.0.1", "127.0.0.1" }, await ForwardingTests.Machines(client, "/rest/info", "/rest/info", "/rest/info"));
         }

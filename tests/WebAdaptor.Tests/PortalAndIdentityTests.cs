@@ -29,7 +29,8 @@ namespace WebAdaptor.Tests
         /// <summary>
         /// With forwarding on, a user signed in with a client certificate reaches the back end as
         /// REMOTE-USER, encrypted with the registration's shared key, also after a restart; with
-        /// forwarding off, or for nobody signed in, there is no REMOTE-USER.
+        /// forwarding off, or for nobody signed in, there is no REMOTE-USER. A certificate without a
+        /// user principal name forwards its user's name.
         /// </summary>
         [Theory]
         [InlineData("server", "http://127.0.0.1:6080", "/rest/info")]
@@ -41,6 +42,8 @@ namespace WebAdaptor.Tests
             using var certificate = ClientCertificate("alice@example.com");
             using var signedIn = Client(certificate);
             using var anonymous = Client();
+            using var bobsCertificate = ClientCertificate("bob");
+            using var bob = Client(bobsCertificate);
             using (Adaptor(configFile))
             {
                 await Register(signedIn, AdaptorHttp, component, url);
@@ -53,6 +56,7 @@ namespace WebAdaptor.Tests
             {
                 Assert.Equal("alice@example.com", (string)JObject.Parse(await signedIn.GetStringAsync(AdaptorHttps + path))["remoteUser"]);
                 Assert.Equal(JTokenType.Null, JObject.Parse(await anonymous.GetStringAsync(AdaptorHttps + path))["remoteUser"].Type);
+                Assert.Equal("bob", (string)JObject.Parse(await bob.GetStringAsync(AdaptorHttps + path))["remoteUser"]);
             }
         }
     }

@@ -94,17 +94,20 @@ namespace WebAdaptor.Tests
         }
 
         /// <summary>
-        /// A client certificate that carries the user principal name, signed by the stand-in's
-        /// authority, which this machine trusts.
+        /// A client certificate named by the part before the '@', signed by the stand-in's
+        /// authority, which this machine trusts; a name with an '@' is its user principal name.
         /// </summary>
         internal static X509Certificate2 ClientCertificate(string userPrincipalName)
         {
             using var authority = X509Certificate2.CreateFromPemFile(Path.Combine(Certificates, "ca.crt"), Path.Combine(Certificates, "ca.key"));
             using var key = RSA.Create(2048);
             var request = new CertificateRequest("CN=" + userPrincipalName.Split('@')[0], key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            var names = new SubjectAlternativeNameBuilder();
-            names.AddUserPrincipalName(userPrincipalName);
-            request.CertificateExtensions.Add(names.Build());
+            if (userPrincipalName.Contains('@'))
+            {
+                var names = new SubjectAlternativeNameBuilder();
+                names.AddUserPrincipalName(userPrincipalName);
+                request.CertificateExtensions.Add(names.Build());
+            }
             request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.2") }, false));
             using var certificate = request.Create(authority, authority.NotBefore, DateTimeOffset.Now.AddDays(1), RandomNumberGenerator.GetBytes(8));
             return certificate.CopyWithPrivateKey(key);

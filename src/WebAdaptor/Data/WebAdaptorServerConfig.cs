@@ -66,8 +66,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Data
         internal bool _isComponentUnavailable { get; set; }
 
         /// <summary>
-        /// Despite its name, Nodes and RoleCache are shared with the original, not copied. Changes
-        /// to either show through both objects.
+        /// Nodes and RoleCache are copied, so the clone does not change with the original.
         /// </summary>
         internal WebAdaptorServerConfig DeepClone()
         {
@@ -75,7 +74,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Data
             {
                 Component = this.Component,
                 Url = this.Url,
-                Nodes = this.Nodes,
+                Nodes = new List<string>(this.Nodes),
                 HttpPort = this.HttpPort,
                 HttpsPort = this.HttpsPort,
                 WaId = this.WaId,
@@ -86,7 +85,13 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Data
                 _isComponentUnavailable = this._isComponentUnavailable,
                 Protocol = this.Protocol,
                 EnableGetRolesForUser = this.EnableGetRolesForUser,
-                RoleCache = this.RoleCache,
+                RoleCache = new RoleCache
+                {
+                    EnableRoleCache = this.RoleCache.EnableRoleCache,
+                    NumberOfUsers = this.RoleCache.NumberOfUsers,
+                    Expiration = this.RoleCache.Expiration,
+                    CacheAllRolesInMemory = this.RoleCache.CacheAllRolesInMemory
+                },
                 ServerRole = this.ServerRole
             };
 

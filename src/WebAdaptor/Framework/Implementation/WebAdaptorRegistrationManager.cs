@@ -752,11 +752,14 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                 string componentInfoUrl = $"{siteUrl}/arcgis/admin/info?f=json&token={token}";
                 version = _httpUtil.SendGetRequest<string>(componentInfoUrl, out statusCode);
                 var jsonResultObj = JObject.Parse(version);
-                // Both spellings of the version key are accepted.
+                // Both spellings of the version key are accepted; a reply with neither gives no
+                // version, and the check is skipped.
                 if (jsonResultObj.TryGetString("currentversion", out var outVersion))
                     version = outVersion;
                 else if (jsonResultObj.TryGetString("currentVersion", out outVersion))
                     version = outVersion;
+                else
+                    version = string.Empty;
             }
             catch
             {

@@ -107,8 +107,8 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                 AssemblyName nameResourceLog = new(resourcelog.GetTypeInfo().Assembly.FullName);
                 s_localizer = factory.Create("WebAdaptorResource", nameResource.Name);
                 s_logsLocalizer = factory.Create("WebAdaptorLogsResource", nameResourceLog.Name);
-                s_isStartup = false;
                 serverclient = clientFactory.CreateClient("webadaptor");
+                s_isStartup = false;
             }
 
             _configurationService = configurationService;
@@ -159,21 +159,25 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                 }
 
                 int executionCount = 0;
-                // webadaptor always call single server node
+                // webadaptor calls a single server node per attempt; a retry goes to the next one
                 string requestUrlFromWebadaptor = ConstructRequestUrlFromWebAdaptorToAGS(context);
                 if( string.IsNullOrEmpty(requestUrlFromWebadaptor))
                     throw new Exception(s_localizer["wa_no_server_nodes"]);
+                // Each attempt reads the body from its start.
+                context.Request.EnableBuffering();
                 bool success;
                 do
                 {
                     try
                     {
+                        if (executionCount > 0)
+                            requestUrlFromWebadaptor = ConstructRequestUrlFromWebAdaptorToAGS(context);
                         executionCount++;
                         if (!string.IsNullOrEmpty(requestUrlFromWebadaptor))
                         {
                             await HandleRequest(context, new UriBuilder(requestUrlFromWebadaptor), userPrinicipalName);
                         }
-                        success = true;
+                        success = !string.IsNullOrEmpty(requestUrlFromWebadaptor);
                     }
                     catch (Exception ex)
                     {
@@ -185,7 +189,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                             LOGGER.LogError(ex.StackTrace);
                         }
                     }
-                } while (!success && executionCount < _serverConfig.Nodes.Count);
+                } while (!success && executionCount < _serverConfig.Nodes.Count && !context.Response.HasStarted);
 
                 if (!success)
                 {
@@ -247,6 +251,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                 // In this case the input request have both stream and body so it can read bytes directly 
                 // thereby it will hand Transfer-Encoding value : 'chunked' 
                 memoryStream = new MemoryStream();
+                inhttpRequest.Body.Position = 0;
                 using (BinaryWriter writer = new BinaryWriter(memoryStream))
                 {
                     // Read in inputstream to clone the remote stream
@@ -446,7 +451,8 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                         catch { }
                         break;
                     // Request Header Name : Range
-                    // Format : "bytes=0-100" or "bytes=0--1" ([bytesFrom]-[bytesTo]) which means "bytesFrom" to "end of file"/"bytesTo" bytes
+                    // Format : "bytes=0-100" or "bytes=0--1" ([bytesFrom]-[bytesTo]) which means "bytesFrom" to "end of file"/"bytesTo" bytes,
+                    // or "bytes=-100", the last 100 bytes
                     case WebAdaptorConstants.HTTP_HEADER_ATTRIBUTE_RANGE:
                         /** Handles scenario where hosted feature hosted over webadaptor 
                          * serves the vector tiles data (Accept-Encoding == gzip) 
@@ -479,6 +485,10 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                                     {
                                         httpRequest.Headers.Range = new RangeHeaderValue(bytesFrom, null);
                                     }
+                                }
+                                else if (long.TryParse(range.Groups[2].Value, out long suffixLength))
+                                {
+                                    httpRequest.Headers.Range = new RangeHeaderValue(null, suffixLength);
                                 }
                             }
                         }
@@ -560,7 +570,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             {
                 httpRequest.Headers.TryAddWithoutValidation("webAdaptorID", _serverConfig.WaId);
             }
-            string remoteAddress = httpContext.Connection.RemoteIpAddress.ToString();
+            string remoteAddress = httpContext.Connection.RemoteIpAddress?.ToString();
             if (!string.IsNullOrEmpty(remoteAddress))
                 remoteAddress = httpContext.GetServerVariable("REMOTE_ADDR") ?? remoteAddress;
             httpRequest.Headers.TryAddWithoutValidation("X-Forwarded-For", !string.IsNullOrEmpty(remoteAddress) ? remoteAddress : string.Empty);
@@ -898,6 +908,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                     LOGGER.LogError(ex.Source);
                     LOGGER.LogError(ex.StackTrace);
                 }
+                throw;
             }
             return request;
         }
