@@ -163,8 +163,6 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                 string requestUrlFromWebadaptor = ConstructRequestUrlFromWebAdaptorToAGS(context);
                 if( string.IsNullOrEmpty(requestUrlFromWebadaptor))
                     throw new Exception(s_localizer["wa_no_server_nodes"]);
-                // Each attempt reads the body from its start.
-                context.Request.EnableBuffering();
                 bool success;
                 do
                 {
@@ -251,6 +249,8 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                 // In this case the input request have both stream and body so it can read bytes directly 
                 // thereby it will hand Transfer-Encoding value : 'chunked' 
                 memoryStream = new MemoryStream();
+                // Each attempt reads the body from its start.
+                inhttpRequest.EnableBuffering();
                 inhttpRequest.Body.Position = 0;
                 using (BinaryWriter writer = new BinaryWriter(memoryStream))
                 {
