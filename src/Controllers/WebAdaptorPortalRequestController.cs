@@ -4,11 +4,11 @@ using Microsoft.AspNetCore.Mvc;
 using System.Security.Claims;
 using System.Threading.Tasks;
 
-/// <summary>
-/// Defines request receiving action methods
-/// </summary>
 namespace ESRI.ArcGIS.WebAdaptor.Controllers
 {
+    /// <summary>
+    /// Defines request receiving action methods
+    /// </summary>
     [ServiceFilter(typeof(RequestFilter))]
     public class WebAdaptorPortalRequestController : Controller
     {

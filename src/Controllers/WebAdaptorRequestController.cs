@@ -21,12 +21,12 @@ namespace ESRI.ArcGIS.WebAdaptor.Controllers
         private readonly IWebAdaptorWebSocketManager _webAdaptorWebSocketManager;
         private IWebAdaptorConfigurationService _configurationService;
 
-        public WebAdaptorRequestController(IWebAdaptorRequestManager webAdaptorRequestManager, IWebAdaptorCache cache, IWebAdaptorWebSocketManager webAdaptorWebSocketManager, IWebAdaptorConfigurationService _configurationService)
+        public WebAdaptorRequestController(IWebAdaptorRequestManager webAdaptorRequestManager, IWebAdaptorCache cache, IWebAdaptorWebSocketManager webAdaptorWebSocketManager, IWebAdaptorConfigurationService configurationService)
         {
             _webAdaptorRequestManager = webAdaptorRequestManager;
             _cache = cache;
             _webAdaptorWebSocketManager = webAdaptorWebSocketManager;
-            this._configurationService = _configurationService;
+            _configurationService = configurationService;
         }
 
         public async Task ProcessRequest()

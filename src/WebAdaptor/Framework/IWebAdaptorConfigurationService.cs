@@ -43,11 +43,11 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework
         /// <summary>
         /// Blocking form of GetServerMachinesAsync, which returns the same three values as a tuple.
         /// </summary>
-        List<string> GetServerMachines(WebAdaptorConfig config, bool register, out string protocol, out bool succeed);
+        List<string> GetServerMachines(WebAdaptorConfig config, bool register, out string protocol, out bool isSingleMachine);
 
         Task<(List<string>, bool, string)> GetServerMachinesAsync(WebAdaptorConfig config, bool register);
 
-        List<string> GetPortalMachines(WebAdaptorConfig config, bool register, out bool succeed);
+        List<string> GetPortalMachines(WebAdaptorConfig config, bool register, out bool isSingleMachine);
 
         string GetPortalWebContextUrl(string portalUrl, string token);
 
@@ -65,6 +65,6 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework
 
         void SaveConfig(WebAdaptorConfig config, bool writeToDisk);
 
-        Task<(List<string>, bool, string)> GetPortalMachinesAsync(WebAdaptorConfig config, bool v);
+        Task<(List<string>, bool, string)> GetPortalMachinesAsync(WebAdaptorConfig config, bool register);
     }
 }

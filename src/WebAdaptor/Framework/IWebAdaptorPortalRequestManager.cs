@@ -8,7 +8,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework
         /// <summary>
         /// The user principal name is null when no identity is to be forwarded.
         /// </summary>
-        Task ProcessRequest(HttpContext context, string userPrinicipalName);
+        Task ProcessRequest(HttpContext context, string userPrincipalName);
         bool ForwardUserIdentity();
     }
 }

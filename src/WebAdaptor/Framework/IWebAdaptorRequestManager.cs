@@ -8,7 +8,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework
         /// <summary>
         /// Gets a null user principal name when no identity is forwarded.
         /// </summary>
-        Task ProcessRequest(HttpContext context, string userPrinicipalName);
+        Task ProcessRequest(HttpContext context, string userPrincipalName);
         bool ForwardUserIdentity();
     }
 }

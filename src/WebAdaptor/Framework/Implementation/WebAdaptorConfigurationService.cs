@@ -182,10 +182,10 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             }
         }
 
-        public List<string> GetServerMachines(WebAdaptorConfig config, bool register, out string protocol, out bool succeed)
+        public List<string> GetServerMachines(WebAdaptorConfig config, bool register, out string protocol, out bool isSingleMachine)
         {
             List<string> machines;
-            (machines, succeed, protocol) = GetServerMachinesAsync(config, register).GetAwaiter().GetResult();
+            (machines, isSingleMachine, protocol) = GetServerMachinesAsync(config, register).GetAwaiter().GetResult();
             return machines;
         }
 
@@ -194,16 +194,16 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             return GetMachinesAsync(config.ServerConfigurations, "admin", register);
         }
 
-        public List<string> GetPortalMachines(WebAdaptorConfig config, bool register, out bool succeed)
+        public List<string> GetPortalMachines(WebAdaptorConfig config, bool register, out bool isSingleMachine)
         {
             List<string> machines;
-            (machines, succeed, _) = GetPortalMachinesAsync(config, register).GetAwaiter().GetResult();
+            (machines, isSingleMachine, _) = GetPortalMachinesAsync(config, register).GetAwaiter().GetResult();
             return machines;
         }
 
-        public Task<(List<string>, bool, string)> GetPortalMachinesAsync(WebAdaptorConfig config, bool v)
+        public Task<(List<string>, bool, string)> GetPortalMachinesAsync(WebAdaptorConfig config, bool register)
         {
-            return GetMachinesAsync(config.PortalConfigurations, "portaladmin", v);
+            return GetMachinesAsync(config.PortalConfigurations, "portaladmin", register);
         }
 
         public string GetPortalWebContextUrl(string portalUrl, string token)

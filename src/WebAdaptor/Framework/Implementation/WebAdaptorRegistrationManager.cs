@@ -236,7 +236,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             waConfig.ServerConfigurations.Component = waRequest._componentStr;
             // The node list is rebuilt only after URL and component are set, because it is derived
             // from waConfig. The config is then saved once.
-            waConfig.ServerConfigurations.Nodes = _configurationService.GetServerMachines(waConfig, register: true, out string primaryServerMachineName, out bool BalancerDetectionEnabled); //list of machines
+            waConfig.ServerConfigurations.Nodes = _configurationService.GetServerMachines(waConfig, register: true, out _, out _); //list of machines
             //Store the config file for access later
             _configurationService.SaveConfig(waConfig, true);
             return registrationJsonResult;
@@ -416,7 +416,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
 
             waConfig.PortalConfigurations.Url = waRequest._componentUrl;
             waConfig.PortalConfigurations.Component = waRequest._componentStr;
-            waConfig.PortalConfigurations.Nodes = _configurationService.GetPortalMachines(waConfig, register: true, out var BalancerDetectionEnabled); //list of machines
+            waConfig.PortalConfigurations.Nodes = _configurationService.GetPortalMachines(waConfig, register: true, out _); //list of machines
             //Store the config file for access later
             _configurationService.SaveConfig(waConfig, true);
             return registrationJsonResult;
@@ -453,8 +453,8 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             // returns false.
             foreach (JObject webAdaptor in webAdaptors)
             {
-                if (!webAdaptor.TryGetString("webAdaptorURL", out var url2)) continue;
-                var urlMatch = url2.Equals(waRequest._webAdaptorUrl, StringComparison.CurrentCultureIgnoreCase);
+                if (!webAdaptor.TryGetString("webAdaptorURL", out var webAdaptorUrl)) continue;
+                var urlMatch = webAdaptorUrl.Equals(waRequest._webAdaptorUrl, StringComparison.CurrentCultureIgnoreCase);
                 if (!urlMatch) continue;
                 var machineIp = string.Empty;
                 if (webAdaptor.TryGetString("machineIP", out machineIp)
@@ -538,14 +538,14 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                             Exponent = exponent.HexStrToBytes(),
                             Modulus = modulus.HexStrToBytes()
                         };
-                        using (var RSA = new RSACryptoServiceProvider(2048))
+                        using (var rsa = new RSACryptoServiceProvider(2048))
                         {
-                            RSA.ImportParameters(parameters);
-                            byte[] cipherTextBytes = RSA.Encrypt(Encoding.UTF8.GetBytes(waRequest._password), false);
+                            rsa.ImportParameters(parameters);
+                            byte[] cipherTextBytes = rsa.Encrypt(Encoding.UTF8.GetBytes(waRequest._password), false);
                             encPassword = cipherTextBytes.BytesToHexStr();
-                            cipherTextBytes = RSA.Encrypt(Encoding.UTF8.GetBytes(waRequest._username), false);
+                            cipherTextBytes = rsa.Encrypt(Encoding.UTF8.GetBytes(waRequest._username), false);
                             encUsername = cipherTextBytes.BytesToHexStr();
-                            cipherTextBytes = RSA.Encrypt(Encoding.UTF8.GetBytes("requestip"), false);
+                            cipherTextBytes = rsa.Encrypt(Encoding.UTF8.GetBytes("requestip"), false);
                             encRequestIp = cipherTextBytes.BytesToHexStr();
                         }
                     }
@@ -685,14 +685,14 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                             Exponent = exponent.HexStrToBytes(),
                             Modulus = modulus.HexStrToBytes()
                         };
-                        using (var RSA = new RSACryptoServiceProvider(2048))
+                        using (var rsa = new RSACryptoServiceProvider(2048))
                         {
-                            RSA.ImportParameters(parameters);
-                            byte[] cipherTextBytes = RSA.Encrypt(Encoding.UTF8.GetBytes(waRequest._password), false);
+                            rsa.ImportParameters(parameters);
+                            byte[] cipherTextBytes = rsa.Encrypt(Encoding.UTF8.GetBytes(waRequest._password), false);
                             encPassword = cipherTextBytes.BytesToHexStr();
-                            cipherTextBytes = RSA.Encrypt(Encoding.UTF8.GetBytes(waRequest._username), false);
+                            cipherTextBytes = rsa.Encrypt(Encoding.UTF8.GetBytes(waRequest._username), false);
                             encUsername = cipherTextBytes.BytesToHexStr();
-                            cipherTextBytes = RSA.Encrypt(Encoding.UTF8.GetBytes("requestip"), false);
+                            cipherTextBytes = rsa.Encrypt(Encoding.UTF8.GetBytes("requestip"), false);
                             encRequestIp = cipherTextBytes.BytesToHexStr();
                         }
                     }
@@ -852,7 +852,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
 
         private string Decrypt(string encryptedText, RSAParameters privateKey)
         {
-            using (var RSA = new RSACryptoServiceProvider(2048))
+            using (var rsa = new RSACryptoServiceProvider(2048))
             {
                 // A missing modulus means no private key is available, and this is reported with
                 // the timeout message.
@@ -860,10 +860,10 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                 {
                     throw new Exception((string)_localizer[WebAdaptorResource.wa_timeoutError]);
                 }
-                RSA.ImportParameters(privateKey);
+                rsa.ImportParameters(privateKey);
                 // The key arrives as hex and is decrypted with PKCS#1 v1.5 padding (OAEP off). Its
                 // bytes are then read as UTF-8 text.
-                var data = RSA.Decrypt(encryptedText.HexStrToBytes(), false);
+                var data = rsa.Decrypt(encryptedText.HexStrToBytes(), false);
                 return Encoding.UTF8.GetString(data);
             }
         }

@@ -21,9 +21,9 @@ using System.Threading.Tasks;
 
 namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
 {
-    /// <SUMMARY>
+    /// <summary>
     /// Represents a class that handles proxying the request from the Web Adaptor clients to the proper ArcGIS Server.
-    /// </SUMMARY>
+    /// </summary>
     public class WebAdaptorRequestManager : IWebAdaptorRequestManager, IWebAdaptorPortalRequestManager
     {
 
@@ -125,9 +125,9 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
         /// Processes the proxy request, and dispatches it to appropriate handler for processing the requests
         /// </summary>
         /// <param name="context"></param>
-        /// <param name="userPrinicipalName"></param>
+        /// <param name="userPrincipalName"></param>
         /// <returns> void object.</returns>
-        public async Task ProcessRequest(HttpContext context, string userPrinicipalName)
+        public async Task ProcessRequest(HttpContext context, string userPrincipalName)
         {
             // Add a check to see if the server configuration has been completed yet. If it has not have there be a difference in type and
             // wording with the message
@@ -138,22 +138,22 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             else
             {
                 // The final UriComponent may be '/'. If so, ignore actual target server context path
-                string ams = context.Request.Path.ToUriComponent().TrimEnd(WebAdaptorConstants.URL_SEPARATOR);
+                string requestPath = context.Request.Path.ToUriComponent().TrimEnd(WebAdaptorConstants.URL_SEPARATOR);
 
-                if (ams == string.Empty)
+                if (requestPath == string.Empty)
                 {
-                    string pathb = context.Request.PathBase.ToUriComponent();
+                    string pathBase = context.Request.PathBase.ToUriComponent();
                     if (_component == Data.WASupportedComponent.ArcGISMonitor)
                     {
-                        context.Response.Redirect(pathb + "/monitor");
+                        context.Response.Redirect(pathBase + "/monitor");
                     }
                     else if (!string.IsNullOrEmpty(_config.PortalConfigurations.WaId))
                     {
-                        context.Response.Redirect(pathb + "/home");
+                        context.Response.Redirect(pathBase + "/home");
                     }
                     else
                     {
-                        context.Response.Redirect(pathb + "/rest/services");
+                        context.Response.Redirect(pathBase + "/rest/services");
                     }
                     return;
                 }
@@ -173,7 +173,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                         executionCount++;
                         if (!string.IsNullOrEmpty(requestUrlFromWebadaptor))
                         {
-                            await HandleRequest(context, new UriBuilder(requestUrlFromWebadaptor), userPrinicipalName);
+                            await HandleRequest(context, new UriBuilder(requestUrlFromWebadaptor), userPrincipalName);
                         }
                         success = !string.IsNullOrEmpty(requestUrlFromWebadaptor);
                     }
@@ -202,15 +202,15 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
         /// </summary>
         /// <param name="context"></param>
         /// <param name="requestUriFromWebadaptor"></param>
-        /// <param name="userPrinicipalName"></param>
+        /// <param name="userPrincipalName"></param>
         /// <returns> void object.</returns>
-        private async Task HandleRequest(HttpContext context, UriBuilder requestUriFromWebadaptor,string userPrinicipalName)
+        private async Task HandleRequest(HttpContext context, UriBuilder requestUriFromWebadaptor,string userPrincipalName)
         {
             HttpWebResponse responseToWebadaptor = null;
             HttpResponseMessage httpResponse = null;
 
             //  Set up the headers to be passed onto the ArcGIS Server.
-            string m_remoteUser = _isPortal ? _roles.GetRemoteUserStringForPortal(context, userPrinicipalName) : _roles.GetRemoteUserString(context, userPrinicipalName);
+            string m_remoteUser = _isPortal ? _roles.GetRemoteUserStringForPortal(context, userPrincipalName) : _roles.GetRemoteUserString(context, userPrincipalName);
             HttpRequest inhttpRequest = context.Request;
             // Workflow manager requests coming in over https are sent to its https port.
             if (requestUriFromWebadaptor != null && requestUriFromWebadaptor.ToString().Contains("/workflow/") && inhttpRequest.IsHttps)
