@@ -82,12 +82,12 @@ namespace ESRI.ArcGIS.WebAdaptor.Controllers
             var headersToPropagate = new Dictionary<string, string>();
 
             var req = context.Request;
-            var keys = (ICollection<string>)(req.Headers.Keys);
+            var keys = req.Headers.Keys;
             foreach (var hdrName in keys)
             {
-                // A header sent with several values is cast to one string, so the values are
+                // A header sent with several values becomes one string, so the values are
                 // joined into a single entry.
-                string headerValue = (string)(req.Headers[hdrName]);
+                string headerValue = req.Headers[hdrName];
 
                 // Check if the incoming header should be propagated to the outgoing request
                 switch (hdrName)

@@ -66,10 +66,10 @@ namespace ESRI.ArcGIS.WebAdaptor.Controllers
             var headersToPropagate = new Dictionary<string, string>();
 
             var req = context.Request;
-            var keys = (ICollection<string>)(req.Headers.Keys);
+            var keys = req.Headers.Keys;
             foreach (var hdrName in keys)
             {
-                string headerValue = (string)(req.Headers[hdrName]);
+                string headerValue = req.Headers[hdrName];
 
                 // Check if the incoming header should be propagated to the outgoing request
                 switch (hdrName)

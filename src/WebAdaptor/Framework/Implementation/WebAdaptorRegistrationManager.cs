@@ -93,8 +93,8 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             catch (Exception e)
             {
                 string errMsg = isMonitorRegistration
-                ? (string)_localizer[WebAdaptorResource.wa_registerWebAdaptorToMonitorFailure]
-                : string.Format((string)_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure],
+                ? _localizer[WebAdaptorResource.wa_registerWebAdaptorToMonitorFailure]
+                : string.Format(_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure],
                 WebAdaptorUtil.GetComponentName(waRequest._component));
                 throw new Exception(errMsg, e);
             }
@@ -107,10 +107,10 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             // returns empty in those cases.
             if (string.IsNullOrEmpty(token))
             {
-                LOGGER.LogError((string)_localizer[WebAdaptorResource.wa_getAdminTokenFailure]);
+                LOGGER.LogError(_localizer[WebAdaptorResource.wa_getAdminTokenFailure]);
                 var errMsg = isMonitorRegistration
-                ? (string)_localizer[WebAdaptorResource.wa_registerWebAdaptorToMonitorFailure]
-                : string.Format((string)_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure],
+                ? _localizer[WebAdaptorResource.wa_registerWebAdaptorToMonitorFailure]
+                : string.Format(_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure],
                 WebAdaptorUtil.GetComponentName(waRequest._component));
                 throw new Exception(string.Format(errMsg,
                     WebAdaptorUtil.GetComponentName(waRequest._component)));
@@ -128,16 +128,16 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             if (serverVersion != null && waRequest._component == WASupportedComponent.ArcGISMonitor
                 && (serverVersion.Major != 2025 || serverVersion.Minor != 0))
             {
-                LOGGER.LogError((string)_localizer[WebAdaptorResource.wa_versionmismatch_monitor]);
-                throw new Exception((string)_localizer[WebAdaptorResource.wa_versionmismatch_monitor]);
+                LOGGER.LogError(_localizer[WebAdaptorResource.wa_versionmismatch_monitor]);
+                throw new Exception(_localizer[WebAdaptorResource.wa_versionmismatch_monitor]);
             }
 
             // Comparing AGS WA versions with Admin version.
             if (serverVersion != null && waRequest._component != WASupportedComponent.ArcGISMonitor
                 && serverVersion != WebAdaptorVersionManager.GetCurrentVersion())
             {
-                LOGGER.LogError(string.Format((string)_localizer[WebAdaptorResource.wa_versionmismatch], WebAdaptorUtil.GetComponentName(waRequest._component), WebAdaptorUtil.GetComponentName(waRequest._component)));
-                throw new Exception(string.Format((string)_localizer[WebAdaptorResource.wa_versionmismatch], WebAdaptorUtil.GetComponentName(waRequest._component), WebAdaptorUtil.GetComponentName(waRequest._component)));
+                LOGGER.LogError(string.Format(_localizer[WebAdaptorResource.wa_versionmismatch], WebAdaptorUtil.GetComponentName(waRequest._component), WebAdaptorUtil.GetComponentName(waRequest._component)));
+                throw new Exception(string.Format(_localizer[WebAdaptorResource.wa_versionmismatch], WebAdaptorUtil.GetComponentName(waRequest._component), WebAdaptorUtil.GetComponentName(waRequest._component)));
             }
 
             //
@@ -150,11 +150,11 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             {
                 //Check if WA already registered if it is then attempt to unregister it before registering it again
                 if (UnRegisterWebAdaptor(waRequest, token, machineIPv4))
-                    LOGGER.LogTrace((string)_logsLocalizer[WebAdaptorLogsResource.wa_logging_unreg_wa]);
+                    LOGGER.LogTrace(_logsLocalizer[WebAdaptorLogsResource.wa_logging_unreg_wa]);
             }
             catch (Exception ex)
             {
-                LOGGER.LogError(ex, (string)_logsLocalizer[WebAdaptorLogsResource.wa_logging_unregwa_fail]);
+                LOGGER.LogError(ex, _logsLocalizer[WebAdaptorLogsResource.wa_logging_unregwa_fail]);
             }
 
             string url = waRequest._componentUrl + "/arcgis/admin/system/webadaptors/register";
@@ -196,8 +196,8 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             catch (Exception e)
             {
                 string errMsg = isMonitorRegistration
-                ? (string)_localizer[WebAdaptorResource.wa_registerWebAdaptorToMonitorFailure]
-                : string.Format((string)_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure],
+                ? _localizer[WebAdaptorResource.wa_registerWebAdaptorToMonitorFailure]
+                : string.Format(_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure],
                 WebAdaptorUtil.GetComponentName(waRequest._component));
                 LOGGER.LogError(e, errMsg);
                 throw new Exception(errMsg, e);
@@ -209,8 +209,8 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             if (!registrationJsonResult.TryGetString("sharedKey", out var encryptedSharedKey))
             {
                 var errMsg = isMonitorRegistration
-                ? (string)_localizer[WebAdaptorResource.wa_registerWebAdaptorToMonitorFailure]
-                : string.Format((string)_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure],
+                ? _localizer[WebAdaptorResource.wa_registerWebAdaptorToMonitorFailure]
+                : string.Format(_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure],
                 WebAdaptorUtil.GetComponentName(waRequest._component));
                 throw new Exception(errMsg);
             }
@@ -221,7 +221,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             waConfig.ServerConfigurations._sharedKeyPlainText = waRequest._component != WASupportedComponent.ArcGISMonitor ?
                 Decrypt(encryptedSharedKey, waRequest._privateKey) : encryptedSharedKey;
 
-            LOGGER.LogTrace((string)_logsLocalizer[WebAdaptorLogsResource.wa_logging_wa_id] + waConfig.ServerConfigurations.WaId);
+            LOGGER.LogTrace(_logsLocalizer[WebAdaptorLogsResource.wa_logging_wa_id] + waConfig.ServerConfigurations.WaId);
 
             // Ports and protocol come from the server's reply, not from the values posted, so the
             // stored configuration reflects what the server accepted.
@@ -230,7 +230,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             waConfig.ServerConfigurations.HttpsPort = httpsPort;
             waConfig.ServerConfigurations.Protocol = protocol;
 
-            LOGGER.LogInformation((string)_logsLocalizer[WebAdaptorLogsResource.wa_logging_reg_success]);
+            LOGGER.LogInformation(_logsLocalizer[WebAdaptorLogsResource.wa_logging_reg_success]);
 
             waConfig.ServerConfigurations.Url = waRequest._componentUrl;
             waConfig.ServerConfigurations.Component = waRequest._componentStr;
@@ -271,7 +271,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             }
             catch (Exception e)
             {
-                throw new Exception((string)_localizer[WebAdaptorResource.wa_portalRegisterWebAdaptorFailure], e);
+                throw new Exception(_localizer[WebAdaptorResource.wa_portalRegisterWebAdaptorFailure], e);
             }
 
             // A configured portal port is used only when it is positive. Otherwise the defaults
@@ -283,8 +283,8 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             String token = GetPortalToken(waRequest);
             if (String.IsNullOrEmpty(token))
             {
-                LOGGER.LogError((string)this._localizer[WebAdaptorResource.wa_getPortalAdminTokenFailure]);
-                throw new Exception((string)this._localizer[WebAdaptorResource.wa_portalRegisterWebAdaptorFailure]);
+                LOGGER.LogError(this._localizer[WebAdaptorResource.wa_getPortalAdminTokenFailure]);
+                throw new Exception(this._localizer[WebAdaptorResource.wa_portalRegisterWebAdaptorFailure]);
             }
 
             // Portal Compare versions if admin info returns it.
@@ -313,7 +313,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             }
             catch (Exception ex)
             {
-                LOGGER.LogError(ex, (string)_logsLocalizer[WebAdaptorLogsResource.wa_logging_getwalist_fail]);
+                LOGGER.LogError(ex, _logsLocalizer[WebAdaptorLogsResource.wa_logging_getwalist_fail]);
             }
 
             //check if WA already registered
@@ -325,7 +325,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             }
             catch (Exception ex)
             {
-                LOGGER.LogError(ex, (string)_logsLocalizer[WebAdaptorLogsResource.wa_logging_unreg_wa]);
+                LOGGER.LogError(ex, _logsLocalizer[WebAdaptorLogsResource.wa_logging_unreg_wa]);
             }
 
             //Check WebContextURL is configured in portal if there is more than one portal webadapotor
@@ -334,7 +334,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                 string portalWebContextURL = _configurationService.GetPortalWebContextUrl(waRequest._componentUrl, token);
                 if (portalWebContextURL == null || portalWebContextURL.Length == 0)
                 {
-                    LOGGER.LogInformation((string)_localizer[WebAdaptorResource.wa_portal_not_configured_wacontexturl]);
+                    LOGGER.LogInformation(_localizer[WebAdaptorResource.wa_portal_not_configured_wacontexturl]);
                     throw new Exception("WebContextUrlNotConfigured");
                 }
             }
@@ -391,28 +391,28 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             }
             catch (Exception e)
             {
-                LOGGER.LogError(e, (string)_logsLocalizer[WebAdaptorLogsResource.wa_portalRegisterWebAdaptorFailure]);
-                throw new Exception((string)_localizer[WebAdaptorResource.wa_portalRegisterWebAdaptorFailure]);
+                LOGGER.LogError(e, _logsLocalizer[WebAdaptorLogsResource.wa_portalRegisterWebAdaptorFailure]);
+                throw new Exception(_localizer[WebAdaptorResource.wa_portalRegisterWebAdaptorFailure]);
             }
 
             waConfig.PortalConfigurations.WaId = GetWebAdaptorId(registrationJsonResult, waRequest._component);
-            LOGGER.LogInformation((string)_logsLocalizer[WebAdaptorLogsResource.wa_logging_portal_wareg_succ]);
+            LOGGER.LogInformation(_logsLocalizer[WebAdaptorLogsResource.wa_logging_portal_wareg_succ]);
             if (!registrationJsonResult.TryGetString("sharedKey", out var encryptedSharedKey))
             {
-                throw new Exception((string)_logsLocalizer[WebAdaptorLogsResource.wa_portalRegisterWebAdaptorFailure]);
+                throw new Exception(_logsLocalizer[WebAdaptorLogsResource.wa_portalRegisterWebAdaptorFailure]);
             }
 
             // The portal shared key is stored as returned, without decryption.
             waConfig.PortalConfigurations._sharedKeyPlainText = encryptedSharedKey;
 
-            LOGGER.LogTrace((string)_logsLocalizer[WebAdaptorLogsResource.wa_logging_wa_id] + waConfig.PortalConfigurations.WaId);
+            LOGGER.LogTrace(_logsLocalizer[WebAdaptorLogsResource.wa_logging_wa_id] + waConfig.PortalConfigurations.WaId);
 
             // After registration the stored portal ports are always 7443 and 7080, whatever was
             // configured before.
             waConfig.PortalConfigurations.HttpPort = 7080; //HTTP sever context
             waConfig.PortalConfigurations.HttpsPort = 7443;
 
-            LOGGER.LogInformation((string)_logsLocalizer[WebAdaptorLogsResource.wa_logging_reg_success]);
+            LOGGER.LogInformation(_logsLocalizer[WebAdaptorLogsResource.wa_logging_reg_success]);
 
             waConfig.PortalConfigurations.Url = waRequest._componentUrl;
             waConfig.PortalConfigurations.Component = waRequest._componentStr;
@@ -467,7 +467,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             if (string.IsNullOrEmpty(id)) return false;
 
             string webAdaptorUnregUrl = $@"{waRequest._componentUrl}/arcgis/admin/system/webadaptors/{id}/unregister";
-            LOGGER.LogTrace((string)_logsLocalizer[WebAdaptorLogsResource.wa_logging_unreg_wa_url] + webAdaptorUnregUrl);
+            LOGGER.LogTrace(_logsLocalizer[WebAdaptorLogsResource.wa_logging_unreg_wa_url] + webAdaptorUnregUrl);
             string webAdaptorUnregParams = $"f=json&token={token}";
             JObject webAdaptorUnregRes = _httpUtil.SendPostRequest<JObject>(
             webAdaptorUnregUrl, webAdaptorUnregParams, out statusCode);
@@ -520,7 +520,6 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                 {
                     componentUrl.Scheme = uri.Scheme;
                     UriBuilder publicKeyUrl = new UriBuilder(waRequest._componentUrl);
-                    publicKeyUrl.Host = publicKeyUrl.Host;
                     publicKeyUrl.Port = uri.Port;
                     publicKeyUrl.Path = "/arcgis/admin/publickey";
                     publicKeyUrl.Query = "f=json";
@@ -560,10 +559,10 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             }
             catch (Exception ex)
             {
-                LOGGER.LogError(ex, (string)_localizer[WebAdaptorResource.wa_getAdminTokenFailure]);
+                LOGGER.LogError(ex, _localizer[WebAdaptorResource.wa_getAdminTokenFailure]);
                 var isMonitorRegistration = waRequest._component == WASupportedComponent.ArcGISMonitor;
-                var errorMsg = isMonitorRegistration ? (string)_localizer[WebAdaptorResource.wa_registerWebAdaptorToMonitorFailure]
-                : string.Format(((string)_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure]),
+                var errorMsg = isMonitorRegistration ? _localizer[WebAdaptorResource.wa_registerWebAdaptorToMonitorFailure]
+                : string.Format(_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure],
                     WebAdaptorUtil.GetComponentName(waRequest._component));
                 throw new Exception(errorMsg, ex);
             }
@@ -613,8 +612,8 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             }
             catch (Exception ex)
             {
-                LOGGER.LogError(ex, (string)_localizer[WebAdaptorResource.wa_getPortalAdminTokenFailure]);
-                throw new Exception((string)_localizer[WebAdaptorResource.wa_getPortalAdminTokenFailure], ex);
+                LOGGER.LogError(ex, _localizer[WebAdaptorResource.wa_getPortalAdminTokenFailure]);
+                throw new Exception(_localizer[WebAdaptorResource.wa_getPortalAdminTokenFailure], ex);
             }
 
             return token;
@@ -669,7 +668,6 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                 {
                     componentUrl.Scheme = uri.Scheme;
                     UriBuilder publicKeyUrl = new UriBuilder(waRequest._componentUrl);
-                    publicKeyUrl.Host = publicKeyUrl.Host;
                     publicKeyUrl.Port = uri.Port;
                     publicKeyUrl.Path = "/arcgis/admin/publickey";
                     publicKeyUrl.Query = "f=json";
@@ -706,8 +704,8 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             }
             catch (Exception ex)
             {
-                LOGGER.LogError(ex, (string)_localizer[WebAdaptorResource.wa_getAdminTokenFailure]);
-                throw new Exception(string.Format((string)_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure], WebAdaptorUtil.GetComponentName(waRequest._component)), ex);
+                LOGGER.LogError(ex, _localizer[WebAdaptorResource.wa_getAdminTokenFailure]);
+                throw new Exception(string.Format(_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure], WebAdaptorUtil.GetComponentName(waRequest._component)), ex);
             }
 
             return token;
@@ -797,7 +795,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             {
                 if (!registrationJsonResult.TryGetArray("messages", out var messageValue))
                 {
-                    throw new Exception((string)_localizer[WebAdaptorResource.wa_getMachinesFailure]);
+                    throw new Exception(_localizer[WebAdaptorResource.wa_getMachinesFailure]);
                 }
 
                 //check if error is due to version incompatibility
@@ -821,10 +819,10 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                 else
                 {
                     if (component == WASupportedComponent.Portal)
-                        throw new Exception((string)_localizer[WebAdaptorResource.wa_portalRegisterWebAdaptorFailure]);
+                        throw new Exception(_localizer[WebAdaptorResource.wa_portalRegisterWebAdaptorFailure]);
                     else if (component == WASupportedComponent.ArcGISMonitor)
-                        throw new Exception((string)_localizer[WebAdaptorResource.wa_registerWebAdaptorToMonitorFailure]);
-                    throw new Exception(string.Format((string)_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure], WebAdaptorUtil.GetComponentName(component)));
+                        throw new Exception(_localizer[WebAdaptorResource.wa_registerWebAdaptorToMonitorFailure]);
+                    throw new Exception(string.Format(_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure], WebAdaptorUtil.GetComponentName(component)));
                 }
             }
 
@@ -833,19 +831,19 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             if (!registrationJsonResult.TryGetJsonObject("webAdaptor", out var webAdaptorObj))
             {
                 if (component == WASupportedComponent.Portal)
-                    throw new Exception((string)_localizer[WebAdaptorResource.wa_portalRegisterWebAdaptorFailure]);
+                    throw new Exception(_localizer[WebAdaptorResource.wa_portalRegisterWebAdaptorFailure]);
                 else if (component == WASupportedComponent.ArcGISMonitor)
-                    throw new Exception((string)_localizer[WebAdaptorResource.wa_registerWebAdaptorToMonitorFailure]);
-                throw new Exception(string.Format((string)_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure], WebAdaptorUtil.GetComponentName(component)));
+                    throw new Exception(_localizer[WebAdaptorResource.wa_registerWebAdaptorToMonitorFailure]);
+                throw new Exception(string.Format(_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure], WebAdaptorUtil.GetComponentName(component)));
             }
-            LOGGER.LogDebug((string)_logsLocalizer[WebAdaptorLogsResource.wa_logging_regwa_resp] + webAdaptorObj.ToString(Formatting.Indented));
+            LOGGER.LogDebug(_logsLocalizer[WebAdaptorLogsResource.wa_logging_regwa_resp] + webAdaptorObj.ToString(Formatting.Indented));
             if (!webAdaptorObj.TryGetString("id", out var waId))
             {
                 if (component == WASupportedComponent.Portal)
-                    throw new Exception((string)_localizer[WebAdaptorResource.wa_portalRegisterWebAdaptorFailure]);
+                    throw new Exception(_localizer[WebAdaptorResource.wa_portalRegisterWebAdaptorFailure]);
                 else if (component == WASupportedComponent.ArcGISMonitor)
-                    throw new Exception((string)_localizer[WebAdaptorResource.wa_registerWebAdaptorToMonitorFailure]);
-                throw new Exception(string.Format((string)_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure], WebAdaptorUtil.GetComponentName(component)));
+                    throw new Exception(_localizer[WebAdaptorResource.wa_registerWebAdaptorToMonitorFailure]);
+                throw new Exception(string.Format(_localizer[WebAdaptorResource.wa_registerWebAdaptorFailure], WebAdaptorUtil.GetComponentName(component)));
             }
             return waId;
         }
@@ -858,7 +856,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                 // the timeout message.
                 if (privateKey.Modulus == null)
                 {
-                    throw new Exception((string)_localizer[WebAdaptorResource.wa_timeoutError]);
+                    throw new Exception(_localizer[WebAdaptorResource.wa_timeoutError]);
                 }
                 rsa.ImportParameters(privateKey);
                 // The key arrives as hex and is decrypted with PKCS#1 v1.5 padding (OAEP off). Its
@@ -899,15 +897,15 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                 }
             }
 
-            LOGGER.LogTrace((string)_logsLocalizer[WebAdaptorLogsResource.wa_logging_http_port] + httpPort.ToString());
-            LOGGER.LogTrace((string)_logsLocalizer[WebAdaptorLogsResource.wa_logging_https_port] + httpsPort.ToString());
+            LOGGER.LogTrace(_logsLocalizer[WebAdaptorLogsResource.wa_logging_http_port] + httpPort.ToString());
+            LOGGER.LogTrace(_logsLocalizer[WebAdaptorLogsResource.wa_logging_https_port] + httpsPort.ToString());
 
             // When the server names no protocol, HTTP is assumed.
             if (!registrationJsonResult.TryGetString("protocol", out protocol))
             {
                 protocol = "HTTP";
             }
-            LOGGER.LogTrace((string)_logsLocalizer[WebAdaptorLogsResource.wa_logging_svr_protocol] + protocol);
+            LOGGER.LogTrace(_logsLocalizer[WebAdaptorLogsResource.wa_logging_svr_protocol] + protocol);
         }
         #endregion
 

@@ -288,9 +288,9 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                     // Send request and load response.
                     if (inhttpRequest.Method == "POST" || inhttpRequest.Method == "PUT" || inhttpRequest.Method == "PATCH")
                     {
-                        string contentLength = (string)inhttpRequest.Headers[WebAdaptorConstants.HTTP_HEADER_ATTRIBUTE_CONTENT_LENGTH];
-                        string contentType = (string)inhttpRequest.Headers[WebAdaptorConstants.HTTP_HEADER_ATTRIBUTE_CONTENT_TYPE];
-                        string contentEncoding = (string)inhttpRequest.Headers[WebAdaptorConstants.HTTP_HEADER_ATTRIBUTE_CONTENT_ENCODING];
+                        string contentLength = inhttpRequest.Headers[WebAdaptorConstants.HTTP_HEADER_ATTRIBUTE_CONTENT_LENGTH];
+                        string contentType = inhttpRequest.Headers[WebAdaptorConstants.HTTP_HEADER_ATTRIBUTE_CONTENT_TYPE];
+                        string contentEncoding = inhttpRequest.Headers[WebAdaptorConstants.HTTP_HEADER_ATTRIBUTE_CONTENT_ENCODING];
                         if (!string.IsNullOrEmpty(contentLength))
                             dataToYourEndpointAsHttpContent.Headers.ContentLength = Convert.ToInt64(contentLength);
 
@@ -419,7 +419,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
 
             foreach (var inheader in headers)
             {
-                string value = (string)srcRequest.Headers[inheader];
+                string value = srcRequest.Headers[inheader];
 
                 switch (inheader)
                 {
@@ -865,7 +865,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
 
                 string serverurl;
                 string[] nodeUrl = context.Request.Path.ToUriComponent().TrimStart(WebAdaptorConstants.URL_SEPARATOR).Split(WebAdaptorConstants.URL_SEPARATOR);
-                string redirectUrl = _serverConfig.Url.TrimEnd(WebAdaptorConstants.URL_SEPARATOR_STRING[0]) + "/arcgis" + context.Request.Path.ToString();
+                string redirectUrl = _serverConfig.Url.TrimEnd(WebAdaptorConstants.URL_SEPARATOR) + "/arcgis" + context.Request.Path.ToString();
                 if (nodeUrl.Length != 0 && nodeUrl[0] == "notebooks")
                 {
                     serverurl = _configurationService.GetHostNameForContainer(redirectUrl);

@@ -33,7 +33,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
 
                     if (attributes.Length > 0)
                     {
-                        var fileVersion = ((System.Reflection.AssemblyFileVersionAttribute)attributes[0]).Version.ToString();
+                        var fileVersion = ((System.Reflection.AssemblyFileVersionAttribute)attributes[0]).Version;
                         // Only the part after the last dot is kept, so "11.5.0.1234" gives "1234".
                         // A version with no dot, or with its dot too near the start, leaves the
                         // number empty.
