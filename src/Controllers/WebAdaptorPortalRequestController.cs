@@ -1,5 +1,6 @@
 using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework;
 using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Security;
+using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Utils;
 using Microsoft.AspNetCore.Mvc;
 using System.Security.Claims;
 using System.Threading.Tasks;
@@ -37,7 +38,7 @@ namespace ESRI.ArcGIS.WebAdaptor.Controllers
                     userPrincipalName = upnClaim?.Value;
                     // Stores the value with a sliding expiration of 6000 and an absolute
                     // expiration of -1 instead of the interface default of 6000.
-                    _cache.AddObjectToCache(currentUser.Identity.Name, userPrincipalName, 6000L, -1L);
+                    _cache.AddObjectToCache(currentUser.Identity.Name, userPrincipalName, WebAdaptorConstants.DEFAULT_CACHE_EXPIRATION, -1L);
                 }
             }
             // Runs for every request, with a null user principal name when no identity was

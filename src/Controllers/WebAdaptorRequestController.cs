@@ -65,7 +65,7 @@ namespace ESRI.ArcGIS.WebAdaptor.Controllers
                     {
                         var upnClaim = currentUser.FindFirst(ClaimTypes.Upn);
                         userPrincipalName = upnClaim?.Value;
-                        _cache.AddObjectToCache(currentUser.Identity.Name, userPrincipalName, 6000L, -1L);
+                        _cache.AddObjectToCache(currentUser.Identity.Name, userPrincipalName, DEFAULT_CACHE_EXPIRATION, -1L);
                     }
                 }
                 await _webAdaptorRequestManager.ProcessRequest(HttpContext, userPrincipalName);

@@ -1,3 +1,4 @@
+using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Utils;
 using Microsoft.Extensions.Caching.Memory;
 
 namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework
@@ -9,7 +10,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework
         /// <summary>
         /// Both expirations default to 6000 when not given.
         /// </summary>
-        void AddObjectToCache(object key, object value, long slidingExpiration = 6000L, long absoluteExpiration = 6000L);
+        void AddObjectToCache(object key, object value, long slidingExpiration = WebAdaptorConstants.DEFAULT_CACHE_EXPIRATION, long absoluteExpiration = WebAdaptorConstants.DEFAULT_CACHE_EXPIRATION);
         void AddObjectToCache(object key, object value, MemoryCacheEntryOptions options);
         void RemoveObjectFromCache(object key);
     }

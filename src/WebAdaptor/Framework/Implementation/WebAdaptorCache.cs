@@ -1,3 +1,4 @@
+using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Utils;
 using System;
 using Microsoft.Extensions.Caching.Memory;
 
@@ -28,7 +29,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             return obj;
         }
 
-        public void AddObjectToCache(object key, object value, long slidingExpiration = 6000, long absoluteExpiration = 6000)
+        public void AddObjectToCache(object key, object value, long slidingExpiration = WebAdaptorConstants.DEFAULT_CACHE_EXPIRATION, long absoluteExpiration = WebAdaptorConstants.DEFAULT_CACHE_EXPIRATION)
         {
             if (key != null && value != null)
             {

@@ -2,6 +2,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
 {
     using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Data;
     using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Resources;
+    using ESRI.ArcGIS.WebAdaptor.WebAdaptor.Utils;
     using ESRI.ArcGIS.WebAdaptor.WebAdaptor.WebSockets.Framework;
     using Microsoft.Extensions.Localization;
     using Microsoft.Extensions.Logging;
@@ -97,16 +98,16 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
         /// <param name="configurationService">Configuration service</param>
         private static void StartBackgroundChecks(IStringLocalizer localizer, IWebAdaptorConfigurationService configurationService)
         {
-            int serverRefreshInterval = 3600000; // refresh interval = 3600000ms i.e. 1 hour
-            int portalRefreshInterval = 3600000; // refresh interval = 3600000ms i.e. 1 hour
+            int serverRefreshInterval = WebAdaptorConstants.HOUR; // refresh interval = 3600000ms i.e. 1 hour
+            int portalRefreshInterval = WebAdaptorConstants.HOUR; // refresh interval = 3600000ms i.e. 1 hour
             WebAdaptorConfig config = configurationService.GetCurrentConfig();
             if (config != null)
             {
                 // The configured interval is in minutes and Timer.Change takes milliseconds, e.g.
-                // 60 gives 60 * 1000 * 60 = 3600000 ms, one hour. A value above 35791 minutes
+                // 60 gives 60 * 60000 = 3600000 ms, one hour. A value above 35791 minutes
                 // overflows int; zero makes the timer fire once only.
-                serverRefreshInterval = config.ServerConfigurations._refreshServerListInterval * 1000 * 60;
-                portalRefreshInterval = config.PortalConfigurations._refreshServerListInterval * 1000 * 60;
+                serverRefreshInterval = config.ServerConfigurations._refreshServerListInterval * WebAdaptorConstants.MINUTE_INTERVAL_MS;
+                portalRefreshInterval = config.PortalConfigurations._refreshServerListInterval * WebAdaptorConstants.MINUTE_INTERVAL_MS;
             }
 
             // Both start true so that a component that is not registered, whose timer is never
@@ -115,9 +116,9 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             bool portal = true;
             // config is dereferenced here even though it may be null above.
             if(config.ServerConfigurations.ComponentID != WASupportedComponent.None)
-                server = s_serverPollingBackgroundTimer.Change(1000*10, serverRefreshInterval);
+                server = s_serverPollingBackgroundTimer.Change(WebAdaptorConstants.INITIAL_DELAY, serverRefreshInterval);
             if(config.PortalConfigurations.ComponentID != WASupportedComponent.None)
-                portal = s_portalPollingBackgroundTimer.Change(1000*10, portalRefreshInterval);
+                portal = s_portalPollingBackgroundTimer.Change(WebAdaptorConstants.INITIAL_DELAY, portalRefreshInterval);
             // Timer.Change returns false only when the timer cannot be changed, so this logs but
             // does not stop startup.
             if (!(server && portal))
@@ -174,12 +175,8 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                     // An empty WaId means no server registration, so the tick does nothing.
                     if (!string.IsNullOrEmpty(config.ServerConfigurations.WaId))
                     {
-                        var protocol = string.Empty;
-                        bool isSingleNode = false;
                         // Get the server Machines
-                        var (modifiedNodeList, isSingleMachine, currProtocol) = await _configurationService.GetServerMachinesAsync(config, false);
-                        isSingleNode = isSingleMachine;
-                        protocol = currProtocol;
+                        var (modifiedNodeList, isSingleNode, protocol) = await _configurationService.GetServerMachinesAsync(config, false);
                         // When the external URL host is localhost, the machine list is fetched a
                         // second time and only the node list of that second call is kept.
                         if(!isSingleNode && config.ServerConfigurations.Url != null)
@@ -279,18 +276,14 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                     WebAdaptorConfig config = _configurationService.GetCurrentConfig();
                     if (!string.IsNullOrEmpty(config.PortalConfigurations.WaId))
                     {
-                        var protocol = string.Empty;
-                        bool isLocalHost = false;
                         // Get the Portal Machines
-                        var (modifiedNodeList, isLocalhost, currProtocol) = await _configurationService.GetPortalMachinesAsync(config, false);
-                        isLocalHost = isLocalhost;
-                        protocol = currProtocol;
-                        if(!isLocalHost && config.PortalConfigurations.Url != null)
+                        var (modifiedNodeList, isSingleNode, protocol) = await _configurationService.GetPortalMachinesAsync(config, false);
+                        if(!isSingleNode && config.PortalConfigurations.Url != null)
                         {
                             UriBuilder externalURI = new UriBuilder(config.PortalConfigurations.Url);
                             if(string.Equals(externalURI.Host, "localhost", StringComparison.OrdinalIgnoreCase))
                             {
-                                (modifiedNodeList, isLocalHost, protocol) = await _configurationService.GetPortalMachinesAsync(config, false);
+                                (modifiedNodeList, isSingleNode, protocol) = await _configurationService.GetPortalMachinesAsync(config, false);
                             }
                         }
                         // reconfigure load balancer

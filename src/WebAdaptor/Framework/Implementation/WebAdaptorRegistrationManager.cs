@@ -276,8 +276,8 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
 
             // A configured portal port is used only when it is positive. Otherwise the defaults
             // are 7443 for HTTPS and 7080 for HTTP.
-            waRequest._httpsPort = waConfig.PortalConfigurations.HttpsPort > 0 ? waConfig.PortalConfigurations.HttpsPort.Value : 7443; //Default HTTPS port for the portal
-            waRequest._httpPort = waConfig.PortalConfigurations.HttpPort > 0 ? waConfig.PortalConfigurations.HttpPort.Value : 7080; //Dfault HTTP port for the portal
+            waRequest._httpsPort = waConfig.PortalConfigurations.HttpsPort > 0 ? waConfig.PortalConfigurations.HttpsPort.Value : WebAdaptorConstants.DEFAULT_PORTAL_HTTPS_PORT; //Default HTTPS port for the portal
+            waRequest._httpPort = waConfig.PortalConfigurations.HttpPort > 0 ? waConfig.PortalConfigurations.HttpPort.Value : WebAdaptorConstants.DEFAULT_PORTAL_HTTP_PORT; //Dfault HTTP port for the portal
 
             //get token for communicating with the server
             String token = GetPortalToken(waRequest);
@@ -363,11 +363,11 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                 // When a hosted service GUID was found, it is sent in place of the port number for
                 // the scheme in use. Otherwise the standard 443 or 80 is sent. The other scheme
                 // always gets its standard port.
-                postParams += "&httpPort=80" + "&httpsPort=" + (string.IsNullOrEmpty(hostedServiceGuid) ? (object)443 : hostedServiceGuid);
+                postParams += "&httpPort=80" + "&httpsPort=" + (string.IsNullOrEmpty(hostedServiceGuid) ? (object)WebAdaptorConstants.DEFAULTPORT_HTTPS : hostedServiceGuid);
             }
             else
             {
-                postParams += "&httpsPort=443" + "&httpPort=" + (string.IsNullOrEmpty(hostedServiceGuid) ? (object)80 : hostedServiceGuid);
+                postParams += "&httpsPort=443" + "&httpPort=" + (string.IsNullOrEmpty(hostedServiceGuid) ? (object)WebAdaptorConstants.DEFAULTPORT_HTTP : hostedServiceGuid);
             }
 
             JObject registrationJsonResult;
@@ -380,7 +380,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                 portalUri.Scheme = Uri.UriSchemeHttps;
                 // Registration always goes to HTTPS on port 7443, whatever scheme and port the
                 // configured portal URL has. Only the path, host and query of urlPortal are kept.
-                portalUri.Port = 7443;
+                portalUri.Port = WebAdaptorConstants.DEFAULT_PORTAL_HTTPS_PORT;
                 HttpStatusCode statusCode;
                 strRegistrationJsonResult = _httpUtil.SendPostRequest<string>(portalUri.ToString(), postParams, out statusCode);
                 registrationJsonResult = JObject.Parse(strRegistrationJsonResult);
@@ -409,8 +409,8 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
 
             // After registration the stored portal ports are always 7443 and 7080, whatever was
             // configured before.
-            waConfig.PortalConfigurations.HttpPort = 7080; //HTTP sever context
-            waConfig.PortalConfigurations.HttpsPort = 7443;
+            waConfig.PortalConfigurations.HttpPort = WebAdaptorConstants.DEFAULT_PORTAL_HTTP_PORT; //HTTP sever context
+            waConfig.PortalConfigurations.HttpsPort = WebAdaptorConstants.DEFAULT_PORTAL_HTTPS_PORT;
 
             LOGGER.LogInformation(_logsLocalizer[WebAdaptorLogsResource.wa_logging_reg_success]);
 
@@ -537,7 +537,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                             Exponent = exponent.HexStrToBytes(),
                             Modulus = modulus.HexStrToBytes()
                         };
-                        using (var rsa = new RSACryptoServiceProvider(2048))
+                        using (var rsa = new RSACryptoServiceProvider(WebAdaptorConstants.DEFAULT_RSA_KEY_SIZE))
                         {
                             rsa.ImportParameters(parameters);
                             byte[] cipherTextBytes = rsa.Encrypt(Encoding.UTF8.GetBytes(waRequest._password), false);
@@ -683,7 +683,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                             Exponent = exponent.HexStrToBytes(),
                             Modulus = modulus.HexStrToBytes()
                         };
-                        using (var rsa = new RSACryptoServiceProvider(2048))
+                        using (var rsa = new RSACryptoServiceProvider(WebAdaptorConstants.DEFAULT_RSA_KEY_SIZE))
                         {
                             rsa.ImportParameters(parameters);
                             byte[] cipherTextBytes = rsa.Encrypt(Encoding.UTF8.GetBytes(waRequest._password), false);
@@ -850,7 +850,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
 
         private string Decrypt(string encryptedText, RSAParameters privateKey)
         {
-            using (var rsa = new RSACryptoServiceProvider(2048))
+            using (var rsa = new RSACryptoServiceProvider(WebAdaptorConstants.DEFAULT_RSA_KEY_SIZE))
             {
                 // A missing modulus means no private key is available, and this is reported with
                 // the timeout message.

@@ -224,7 +224,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                         if (splitpath[2] == "workflow")
                         {
                             string getpathcur = getpath.Substring(getpath.IndexOf(WebAdaptorConstants.URL_SEPARATOR_STRING, 1));
-                            string requestUriFromWebadaptorCur = "https://" + requestUriFromWebadaptor.Host + ":13443" + getpathcur + requestUriFromWebadaptor.Query;
+                            string requestUriFromWebadaptorCur = "https://" + requestUriFromWebadaptor.Host + WebAdaptorConstants.COLON + WebAdaptorConstants.DEFAULT_WORKFLOWMANAGER_SERVER_HTTPS_PORT + getpathcur + requestUriFromWebadaptor.Query;
                             requestUriFromWebadaptor = new UriBuilder(requestUriFromWebadaptorCur);
                         }
                     }
@@ -237,7 +237,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
             string m_adaptorHostName = context.Request.Host.Host;
             string m_applicationPath = context.Request.PathBase.ToString().TrimStart('/');
             // socket buffer for read write stream
-            byte[] buffer = new byte[8];
+            byte[] buffer = new byte[WebAdaptorConstants.BUFFER_SIZE];
             int read = 0;
             // work around filling in the httpwebRequest
 
@@ -255,7 +255,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                 using (BinaryWriter writer = new BinaryWriter(memoryStream))
                 {
                     // Read in inputstream to clone the remote stream
-                    while ((read = inhttpRequest.Body.Read(buffer, 0, 8)) > 0)
+                    while ((read = inhttpRequest.Body.Read(buffer, 0, WebAdaptorConstants.BUFFER_SIZE)) > 0)
                     {
                         writer.Write(buffer, 0, read);
                     }
@@ -313,13 +313,13 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                     {
                         var bodyFeature = context.Response.BodyWriter.AsStream();
                         read = 0;
-                        byte[] buffersize = new byte[8];
+                        byte[] buffersize = new byte[WebAdaptorConstants.BUFFER_SIZE];
                         using (bodyFeature)
                         {
                             var cancellationToken = context.RequestAborted;
                             if (streamFromServerResponse == null)
                                 streamFromServerResponse = httpResponse.Content.ReadAsStream();
-                            while ((read = streamFromServerResponse.Read(buffersize, 0, 8)) > 0)
+                            while ((read = streamFromServerResponse.Read(buffersize, 0, WebAdaptorConstants.BUFFER_SIZE)) > 0)
                             {
                                 if (cancellationToken.IsCancellationRequested)
                                     break;
@@ -366,7 +366,7 @@ namespace ESRI.ArcGIS.WebAdaptor.WebAdaptor.Framework.Implementation
                     m_adaptorHostName, m_adaptorPortNumber);
                 using (Stream stream = exc.Response.GetResponseStream())
                 {
-                    while ((read = stream.Read(buffer, 0, 8)) > 0)
+                    while ((read = stream.Read(buffer, 0, WebAdaptorConstants.BUFFER_SIZE)) > 0)
                         context.Response.Body.Write(buffer, 0, read);
                     context.Response.StatusCode = 500;
                     throw;
